@@ -18,6 +18,7 @@ namespace TELSAZO.Palette.Automation
         public DateTime? DateCreated { get; set; } = DateTime.Now;
 
         public bool LegacyMode { get; set; } = false;
+        public bool Log { get; set; }
 
         public string ToJSON()
         {
@@ -52,5 +53,6 @@ namespace TELSAZO.Palette.Automation
         public string PSLayer { get; set; }
         public string PDFFileName { get; set; }
         public bool Process { get; set; }
+        public int ExportMode { get; set; }
     }
 }

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
-using TELSAZO.Palette.Automation.Helpers;
 
 namespace TELSAZO.Palette.Automation
 {
@@ -44,6 +43,33 @@ namespace TELSAZO.Palette.Automation
         }
 
         /// <summary>
+        /// Clears Photoshop's caches (undo history, clipboard and histories: psAllCaches = 4).
+        /// </summary>
+        public bool Purge()
+        {
+            var ps = PhotoshopApplication(out string error_message);
+            if (ps == null)
+            {
+                Logger.Log.Error(error_message);
+                return false;
+            }
+            try
+            {
+                ps.Purge(4);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Logger.Log.Error(ex, DebugInfo.EnvironmentInfo);
+                return false;
+            }
+            finally
+            {
+                Marshal.ReleaseComObject(ps);
+            }
+        }
+
+        /// <summary>
         /// Jobs are dispatched by action. Priming uses the job's size and resolution, while
         /// template preparation always purges unassigned content. Any other action fails with
         /// InvalidAction.
@@ -52,7 +78,7 @@ namespace TELSAZO.Palette.Automation
         {
             switch (job.Action)
             {
-                case (QueueJob.JobType.PrimeForTelsazo):
+                case (QueueJob.JobType.UpdatePhotoshop):
                     return this.ProcessFile(job.WorkingFilePath, job.TemplateFilePath, job.DPI, job.Width, job.Height, out message);
                 case (QueueJob.JobType.PrepareTemplate):
                     return this.BuildTemplate(job.WorkingFilePath, job.TemplateSaveFilePath, true, out message);
@@ -300,7 +326,7 @@ namespace TELSAZO.Palette.Automation
             }
 
             // Running instances are looked up only by the IDs gathered in the first list.
-            foreach (dynamic instance in Helpers.ROTUtilities.GetRunningInstances(product_IDs_32.ToArray()))
+            foreach (dynamic instance in ROTUtilities.GetRunningInstances(product_IDs_32.ToArray()))
             {  
                status += string.Format(Language.strings.RunningPhotoshopVersion, instance.Version);
             }

@@ -21,6 +21,7 @@ namespace TELSAZO.Palette.Automation
         public int DPI { get; set; }
         public int Width { get; set; }
         public int Height { get; set; }
+        public bool Log { get; set; }
 
         /// <summary>
         /// System.Text.Json serialises public properties, so Action is written as its numeric value
@@ -47,7 +48,8 @@ namespace TELSAZO.Palette.Automation
                 && TemplateSaveFilePath == other.TemplateSaveFilePath
                 && DPI == other.DPI
                 && Width == other.Width
-                && Height == other.Height;
+                && Height == other.Height
+                && Log == other.Log;
         }
 
         public enum JobType
