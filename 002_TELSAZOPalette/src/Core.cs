@@ -6,7 +6,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using TELSAZO.Palette.Automation;
-using TELSAZO.Palette.EntryPoints;
 using TELSAZO.Palette.Extensions;
 using TELSAZO.Palette.Properties;
 using TELSAZO.Palette.Views;
@@ -392,7 +391,7 @@ namespace TELSAZO.Palette
                     continue;
                 }
 
-                if (view.MainViewport.ViewportType != ViewportType.PageLayout)
+                if (view.MainViewport.ViewportType != ViewportType.PageViewMainViewport)
                 {
                     // not for us to worry about.
                     continue;
@@ -445,7 +444,7 @@ namespace TELSAZO.Palette
             var log_task = false;
             var job = new QueueJob
             {
-                Action = QueueJob.JobType.PreparePSD,
+                Action = QueueJob.JobType.UpdatePhotoshop,
                 InstanceId = rpv.Document.RuntimeSerialNumber,
                 ViewportId = rpv.MainViewport.Id,
                 RuntimeSerialNumber = rpv.Document.RuntimeSerialNumber,
@@ -463,13 +462,13 @@ namespace TELSAZO.Palette
         }
 
         /// <summary>
-        /// Only BackgroundParallel queues work; any other mode drops the job without running it.
+        /// Only Local queues work; any other mode drops the job without running it.
         /// </summary>
         void EnqueueBackgroundTask(QueueJob job, QueueMode mode)
         {
             switch (mode)
             {
-                case QueueMode.BackgroundParallel:
+                case QueueMode.Local:
                     {
                         // Duplicate jobs are skipped, using QueueJob's own equality.
                         if (!_background_job_queue.Contains(job))
@@ -524,7 +523,7 @@ namespace TELSAZO.Palette
                 return;
             }
 
-            if (view.MainViewport.ViewportType == ViewportType.PageLayout)
+            if (view.MainViewport.ViewportType == ViewportType.PageViewMainViewport)
             {
                 ((RhinoPageView)view).SetProcessingStatus(state.ProcessingStatus);
 

@@ -1,7 +1,5 @@
 using TELSAZO.Logging;
 using TELSAZO.Licensing;
-using TELSAZO.Settings.PersistentSettings;
-using TELSAZOConfig;
 using Rhino;
 using Rhino.Commands;
 using Rhino.UI;

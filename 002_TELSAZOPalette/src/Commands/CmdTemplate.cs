@@ -1,9 +1,8 @@
+using TELSAZO.Licensing;
 using TELSAZO.Logging;
 using TELSAZO.Palette.Extensions;
 using TELSAZO.Palette.Language;
 using TELSAZO.Palette.Licensing;
-using TELSAZO.Palette.Settings;
-using TELSAZO.Settings.PersistentSettings;
 using Eto.Forms;
 using Rhino;
 using Rhino.Commands;
@@ -11,6 +10,7 @@ using Rhino.Input;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using Command = Rhino.Commands.Command;
 
 namespace TELSAZO.Palette.Commands
 {
@@ -170,7 +170,7 @@ namespace TELSAZO.Palette.Commands
             (
                 cv2,
                 target_path,
-                Common.QueueMode.Local
+                QueueMode.Local
             );
 
             return Result.Success;

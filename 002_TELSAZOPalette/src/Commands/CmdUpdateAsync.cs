@@ -3,7 +3,6 @@ using TELSAZO.Logging;
 using TELSAZO.Palette.Extensions;
 using TELSAZO.Palette.Language;
 using TELSAZO.Palette.Licensing;
-using TELSAZO.Palette.Models;
 using TELSAZO.Palette.Views;
 using Eto.Forms;
 using Newtonsoft.Json.Linq;
@@ -83,8 +82,8 @@ namespace TELSAZO.Palette.Commands
 
 		private Result CommandLogic(RhinoDoc doc, RunMode mode)
 		{
-			ValviNoSettings paletteSettings = ValviNoPlugIn.Instance.Settings;
-			ValviNoDocumentSettings docSettings = ValviNoPlugIn.Instance.DocumentSettings;
+			PersistentSettings paletteSettings = ValviNoPlugIn.Instance.Settings;
+			Rhino.Collections.ArchivableDictionary docSettings = ValviNoPlugIn.Instance.DocumentSettings;
 
 			var tempGraphicLayerIndexList = new int[0];
 			// These values are read from settings, but only the scripted option loop changes them,
@@ -273,7 +272,7 @@ namespace TELSAZO.Palette.Commands
 						ValviNoPlugIn.Instance.ProcessingFileExports = true;
 						// An empty index list is passed as is. Its meaning is decided by the
 						// export method.
-						activeLayoutView.ExportGraphicLayerPdfFiles(doc.GetInferredWorkingFolder(), doc.GetLayerNameFilterExpression(), tempGraphicLayerIndexList);
+						activeLayoutView.ExportGraphicLayerPdfFiles(doc.GetInferredWorkingFolder(), doc.GetLayerNameFilterExpression(), tempGraphicLayerIndexList, System.Drawing.Color.Black);
 						ValviNoPlugIn.Instance.ProcessingFileExports = false;
 						activeLayoutView.SetProcessingStatus(ProcessingStatus.Idle);
 						break;
@@ -334,7 +333,7 @@ namespace TELSAZO.Palette.Commands
 						case ProcessingMode.Full:
 						case ProcessingMode.PdfExportOnly:
 							ValviNoPlugIn.Instance.ProcessingFileExports = true;
-							pageView.ExportGraphicLayerPdfFiles(doc.GetInferredWorkingFolder(), doc.GetLayerNameFilterExpression(), tempGraphicLayerIndexList);
+							pageView.ExportGraphicLayerPdfFiles(doc.GetInferredWorkingFolder(), doc.GetLayerNameFilterExpression(), tempGraphicLayerIndexList, System.Drawing.Color.Black);
 							ValviNoPlugIn.Instance.ProcessingFileExports = false;
 							RhinoApp.WriteLine($"{string.Format(strings.X_ExportedPdfs, pageView.PageName)}");
 							break;

@@ -1,4 +1,3 @@
-using TELSAZO.Settings.PersistentSettings;
 using Eto.Drawing;
 using Rhino.UI;
 using System;

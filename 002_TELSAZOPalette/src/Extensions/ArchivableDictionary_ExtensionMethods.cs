@@ -3,7 +3,6 @@ using System;
 using Rhino;
 using Rhino.Collections;
 
-using TELSAZO.Palette.Controls;
 using TELSAZO.Palette.Data;
 
 namespace TELSAZO.Palette.Extensions

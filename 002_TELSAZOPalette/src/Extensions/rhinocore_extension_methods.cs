@@ -21,7 +21,7 @@ namespace TELSAZO.Palette.Extensions
         {
             string vp_layer_name = rv.GetAssociatedTemporaryLayerName();
             var cv = rv.ParentView;
-            var vp_layer = doc.Layers.GetPersistentLayer(vp_layer_name);
+            var vp_layer = doc.Layers.GetPersistentLayer(vp_layer_name, false);
             vp_layer.PlotColor = plot_colour;
 
             return vp_layer;

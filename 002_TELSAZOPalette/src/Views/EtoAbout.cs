@@ -28,7 +28,7 @@ namespace TELSAZO.Palette.Views
             // company name gives an empty string.
             Copyright = $"{ValviNoPlugIn.Instance.AssemblyCompanyName}" ?? "";
 
-            ProgramName = Properties.Settings.Default.InformalApplicationName;
+            ProgramName = TELSAZO.Palette.Properties.Settings.Default.InformalApplicationName;
 
             Version = $"{ValviNoPlugIn.Instance.AssemblyInformationalVersion}" ?? "";
 

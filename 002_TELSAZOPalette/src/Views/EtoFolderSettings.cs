@@ -31,7 +31,7 @@ namespace TELSAZO.Palette.Views
     /// <summary>
     /// Placeholder for a user-chosen folder; it is listed only once its Key is set.
     /// </summary>
-    GenericDataItem custom_folder_location = new GenericDataItem(GenericDataItem.RowAction.List, null, null, enabled: true);
+    GenericDataItem custom_folder_location = new GenericDataItem(GenericDataItem.RowAction.List, null, null, include: true);
     string current_selected_item_key;
 
     /// <summary>
@@ -42,12 +42,12 @@ namespace TELSAZO.Palette.Views
     {
       var folder_lists = new List<GenericDataItem>();
 
-      folder_lists.Add(new GenericDataItem(GenericDataItem.RowAction.List, null, "", enabled: true));
+      folder_lists.Add(new GenericDataItem(GenericDataItem.RowAction.List, null, "", include: true));
 
       if (custom_folder_location.Key != null)
         folder_lists.Add(custom_folder_location);
 
-      folder_lists.Add(new GenericDataItem(GenericDataItem.RowAction.Add, "<CHOOSE>", strings.ChooseFolder, enabled: true));
+      folder_lists.Add(new GenericDataItem(GenericDataItem.RowAction.Add, "<CHOOSE>", strings.ChooseFolder, include: true));
 
       return folder_lists;
     }
@@ -165,7 +165,7 @@ namespace TELSAZO.Palette.Views
       // The stored folder becomes the custom entry only when it is neither the localized "Auto"
       // value nor the upper-cased "<CHOOSE>" marker.
       if (wf != null && wf != strings.Auto && wf != $"<{strings.Choose.ToUpper()}>")
-        custom_folder_location = new GenericDataItem(GenericDataItem.RowAction.List, wf, wf, enabled: true);
+        custom_folder_location = new GenericDataItem(GenericDataItem.RowAction.List, wf, wf, include: true);
 
 
 

@@ -84,7 +84,7 @@ namespace TELSAZO.Palette.Views
 
             // Dialog properties
             this.ClientSize = new Size(500, -1);
-            this.Title = $"{Properties.Settings.Default.InformalApplicationName} - {Language.strings.Licensing}";
+            this.Title = $"{TELSAZO.Palette.Properties.Settings.Default.InformalApplicationName} - {Language.strings.Licensing}";
             this.Icon = Data.AssemblyResource.appicon_eto;
             this.doc= doc;
 
@@ -112,7 +112,7 @@ namespace TELSAZO.Palette.Views
 
         private void LbObtainLicenseKey_Click(object sender, System.EventArgs e)
         {
-            _ = Process.Start(Properties.Settings.Default.ProductURL);
+            _ = Process.Start(TELSAZO.Palette.Properties.Settings.Default.ProductURL);
         }
 
         private void MtbLicenseKey_KeyUp(object sender, KeyEventArgs e)

@@ -58,7 +58,7 @@ namespace TELSAZO.Palette.Views
         private readonly ObservableCollection<RhinoPageView> page_view_data_source = 
            new ObservableCollection<RhinoPageView>();
 
-        private readonly GenericDataItem custom_folder_location = new GenericDataItem(GenericDataItem.RowAction.List, null, null,isProtected:true);
+        private readonly GenericDataItem custom_folder_location = new GenericDataItem(GenericDataItem.RowAction.List, null, null,include:true);
         private readonly List<GenericDataItem> gdiTemplateFileList = new List<GenericDataItem>();
 
         private readonly EnumDropDown<ProcessingModeOverride> eddProcessingModeOverride = new EnumDropDown<ProcessingModeOverride>
@@ -294,7 +294,7 @@ namespace TELSAZO.Palette.Views
                 DataCell = new ImageViewCell()
                 {
                     Binding = Binding.Property<Layer, Image>(r =>
-                        r.GetLayerExportModeByLayoutIdIcon(doc.Views.ActiveView.MainViewport.Id, doc.Views.ActiveView.ActiveViewport.ViewportType != ViewportType.DetailView))
+                        r.GetLayerExportModeByLayoutIdIcon(doc.Views.ActiveView.MainViewport.Id, doc.Views.ActiveView.ActiveViewport.ViewportType != ViewportType.DetailViewport))
                 },
                 HeaderText = strings.ExportMode,
                 Editable = true,
@@ -323,7 +323,7 @@ namespace TELSAZO.Palette.Views
 
             // When the panel opens on a layout, that page is made active, so the first refresh
             // reads layout-space data.
-            if (doc.Views.ActiveView is not null && doc.Views.ActiveView.MainViewport.ViewportType == ViewportType.PageView)
+            if (doc.Views.ActiveView is not null && doc.Views.ActiveView.MainViewport.ViewportType == ViewportType.PageViewMainViewport)
             {
                 var page_view = doc.Views.ActiveView.MainViewport.ParentView as RhinoPageView;
                 page_view.SetPageAsActive();
@@ -447,9 +447,9 @@ namespace TELSAZO.Palette.Views
             var timeout = ValviNoPlugIn.Instance.Settings.GetNetworkTimeout();
             foreach (var _active_template in doc.GetActiveTemplateFileList(timeout))
             {
-                gdiTemplateFileList.Add(new GenericDataItem(GenericDataItem.RowAction.List, _active_template, _active_template, isProtected:true));
+                gdiTemplateFileList.Add(new GenericDataItem(GenericDataItem.RowAction.List, _active_template, _active_template, include:true));
             }
-            gdiTemplateFileList.Add(new GenericDataItem(GenericDataItem.RowAction.Add, "<CHOOSE>", $"{strings.Custom}...", isProtected: true));
+            gdiTemplateFileList.Add(new GenericDataItem(GenericDataItem.RowAction.Add, "<CHOOSE>", $"{strings.Custom}...", include: true));
 
             RefreshLayerVisibilityGrid();
                        
@@ -621,7 +621,7 @@ namespace TELSAZO.Palette.Views
         /// </summary>
         private void RhinoPageView_Rename(object sender, ViewEventArgs e)
         {
-            if (e.View.MainViewport.ViewportType == Rhino.Display.ViewportType.PageView)
+            if (e.View.MainViewport.ViewportType == Rhino.Display.ViewportType.PageViewMainViewport)
             {
                 RefreshRhinoPageViewsGrid();
             }
@@ -917,7 +917,7 @@ namespace TELSAZO.Palette.Views
                     gvLayers.Columns[2].Visible = false;
                     gvLayers.Columns[3].Visible = false;
                     break;
-                case ViewportType.PageView:
+                case ViewportType.PageViewMainViewport:
                     lbViewportLayerVisibility.Text = strings.ViewportLayerVisibility + " (" + strings.Layout + ")";
                     gvLayers.Columns[1].HeaderText = strings.LayoutOn;
                     gvLayers.Columns[1].Visible = true;
@@ -926,7 +926,7 @@ namespace TELSAZO.Palette.Views
                     gvLayers.Columns[3].Editable = true;
                     gvLayers.Columns[3].Visible = true;
                     break;
-                case ViewportType.DetailView:
+                case ViewportType.DetailViewport:
                     lbViewportLayerVisibility.Text = $"{strings.ViewportLayerVisibility} ({strings.Detail})";
                     gvLayers.Columns[1].HeaderText = strings.DetailOn;
                     gvLayers.Columns[1].Visible = true;
@@ -1072,7 +1072,7 @@ namespace TELSAZO.Palette.Views
                 {
                     doc.Views.ActiveView = (RhinoView)layout;
                     var processing_mode = ((RhinoPageView)layout).GetProcessingMode();
-                    if (processing_mode != ProcessingMode.Disabled)
+                    if (processing_mode != ProcessingMode.Ignore)
                     {
                         if (layer_list == string.Empty)
                         {
