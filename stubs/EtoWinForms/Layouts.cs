@@ -290,3 +290,42 @@ namespace Eto.StandIn.WinForms
         }
     }
 }
+
+namespace Eto.StandIn.WinForms
+{
+    public class TabControlHandler : ContainerBase<swf.TabControl, TabControl, TabControl.ICallback>, TabControl.IHandler
+    {
+        protected override swf.TabControl CreateControl()
+        {
+            var tabs = new swf.TabControl();
+            tabs.SelectedIndexChanged += (s, e) => { Callback.OnSelectedIndexChanged(Widget, EventArgs.Empty); Arrange(new Rectangle(Location, Size)); };
+            return tabs;
+        }
+        public void InsertTab(int index, TabPage page) { Control.TabPages.Insert(index, (swf.TabPage)page.Native()); RequestLayout(); }
+        public void ClearTabs() => Control.TabPages.Clear();
+        public void RemoveTab(int index, TabPage page) => Control.TabPages.RemoveAt(index);
+        public int SelectedIndex { get => Control.SelectedIndex; set => Control.SelectedIndex = value; }
+        public DockPosition TabPosition { get; set; }
+
+        protected override Size Natural(Size available)
+        {
+            var pages = Widget.Pages.Select(p => Measure(p, available)).DefaultIfEmpty(Size.Empty);
+            return new Size(pages.Max(s => s.Width) + 8, pages.Max(s => s.Height) + 30);
+        }
+
+        public override void Arrange(Rectangle bounds)
+        {
+            base.Arrange(bounds);
+            foreach (var page in Widget.Pages)
+                page.Layoutable()?.Arrange(new Rectangle(Point.Empty, Control.DisplayRectangle.Size.ToEto()));
+        }
+    }
+
+    public class TabPageHandler : PanelBase<swf.TabPage, TabPage, TabPage.ICallback>, TabPage.IHandler
+    {
+        protected override swf.TabPage CreateControl() => new swf.TabPage();
+        public string Text { get => Control.Text; set => Control.Text = value; }
+        public Image Image { get; set; }
+        public override void Arrange(Rectangle bounds) => ArrangeContent();
+    }
+}

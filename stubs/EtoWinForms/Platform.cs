@@ -54,6 +54,8 @@ namespace Eto.StandIn.WinForms
             Add<Screen.IHandler>(() => new ScreenHandler());
             Add<Cursor.IHandler>(() => new CursorHandler());
             Add<Splitter.IHandler>(() => new SplitterHandler());
+            Add<TabControl.IHandler>(() => new TabControlHandler());
+            Add<TabPage.IHandler>(() => new TabPageHandler());
 
             // Eto's own handlers, built of the controls above.
             Add<AboutDialog.IHandler>(() => new ThemedAboutDialogHandler());

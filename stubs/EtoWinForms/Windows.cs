@@ -29,8 +29,9 @@ namespace Eto.StandIn.WinForms
             {
                 if (!_sized)
                 {
-                    var wanted = Preferred(new Size(-1, -1));
-                    form.ClientSize = new sd.Size(Math.Max(wanted.Width, 120), Math.Max(wanted.Height, 40) + _buttons.Height);
+                    var wanted = Preferred(new Size(_client.Width, -1));
+                    form.ClientSize = new sd.Size(_client.Width >= 0 ? _client.Width : Math.Max(wanted.Width, 120),
+                        _client.Height >= 0 ? _client.Height : Math.Max(wanted.Height, 40) + (NegativeButtons.Count + PositiveButtons.Count > 0 ? 40 : 0));
                 }
                 LayoutNow();
                 Callback.OnShown(Widget, EventArgs.Empty);
@@ -83,12 +84,13 @@ namespace Eto.StandIn.WinForms
             get => Control.ClientSize.ToEto();
             set
             {
+                // A dimension of -1 is measured from the content when the window is shown.
+                _client = value;
                 _sized = value.Width >= 0 && value.Height >= 0;
-                var wanted = value.Width < 0 || value.Height < 0 ? Preferred(new Size(value.Width, -1)) : Size.Empty;
-                Control.ClientSize = new sd.Size(value.Width < 0 ? wanted.Width : value.Width, value.Height < 0 ? wanted.Height + _buttons.Height : value.Height);
-                _sized = true;
+                Control.ClientSize = new sd.Size(Math.Max(value.Width, 1), Math.Max(value.Height, 1));
             }
         }
+        Size _client = new Size(-1, -1);
         public void Close() => Control.Close();
         public void BringToFront() => Control.BringToFront();
         public void SendToBack() => Control.SendToBack();
