@@ -41,7 +41,7 @@ namespace Eto.StandIn.WinForms
         }
 
         /// <summary>Lays the content out once the current event is done.</summary>
-        public void RequestLayout()
+        public new void RequestLayout()
         {
             if (_layout_pending) return;
             if (!Control.IsHandleCreated) { LayoutNow(); return; }

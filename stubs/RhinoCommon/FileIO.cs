@@ -162,7 +162,7 @@ namespace Rhino.FileIO
                     PlotColor = System.Drawing.ColorTranslator.FromHtml((string)l["PlotColor"] ?? "#000000"),
                 };
                 if (l["Id"] != null) layer.Id = (Guid)l["Id"];
-                if (l["ParentId"] != null) layer.ParentLayerId = (Guid)l["ParentId"];
+                if ((Guid?)l["ParentId"] is Guid parent) layer.ParentLayerId = parent;
                 else if (l["Parent"] != null) layer.ParentLayerId = doc.Layers[doc.Layers.FindByFullPath((string)l["Parent"], -1)].Id;
                 ReadDictionary(layer.UserDictionary, l["UserDictionary"]);
                 foreach (var vp in (JObject)l["PerViewportVisible"] ?? new JObject())
@@ -188,7 +188,7 @@ namespace Rhino.FileIO
                 var idef = doc.InstanceDefinitions.Add(new InstanceDefinition { Name = (string)b["Name"] });
                 if (b["Id"] != null) idef.Id = (Guid)b["Id"];
                 idef.SourceArchive = (string)b["LinkedFile"];
-                if (b["LinkedFileTime"] != null) idef.SourceArchiveTime = (DateTime)b["LinkedFileTime"];
+                idef.SourceArchiveTime = (DateTime?)b["LinkedFileTime"] ?? DateTime.MinValue;
                 foreach (JObject o in b["Objects"] ?? new JArray())
                     idef.Objects.Add(ReadObject(doc, o, true));
             }

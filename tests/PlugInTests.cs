@@ -1,0 +1,271 @@
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Rhino;
+using Rhino.Commands;
+using Rhino.Display;
+using Rhino.PlugIns;
+using Rhino.UI;
+using TELSAZO.Palette.Automation;
+using TELSAZO.Palette.Extensions;
+using TELSAZO.Palette.Views;
+using Xunit;
+
+namespace TELSAZO.Palette.Tests
+{
+    public class PlugInTests
+    {
+        static ValviNoPlugIn Plugin => ValviNoPlugIn.Instance;
+        static RhinoPageView Page(RhinoDoc doc, string name) => doc.Views.GetPageViews().First(p => p.PageName == name);
+
+        [Fact]
+        public void Load_applies_defaults_records_the_version_and_opens_the_panel_on_idle() => Host.Run(() =>
+        {
+            Assert.False(File.Exists(Host.StaleToolbar));
+            Assert.Equal(Plugin.Version, Plugin.Settings.GetLastUsedPlugInVersion());
+            Assert.Contains("TemplateFolderPath", Plugin.Settings.Keys);
+            Assert.Equal(PlugInLoadTime.AtStartup, Plugin.LoadTime);
+
+            var doc = Host.OpenExample();
+            RhinoApp.RaiseIdle();
+            Assert.True(Panels.IsPanelVisible(typeof(EtoMainPanel).GUID));
+            Assert.NotNull(Panels.GetPanel<EtoMainPanel>(doc));
+        });
+
+        [Fact]
+        public void Document_settings_are_saved_with_the_document_cleared_on_close_and_read_back() => Host.Run(() =>
+        {
+            var doc = Host.OpenExample();
+            doc.SetDefaultDPI(300);
+            doc.SetWorkingFolder("/tmp/valvino-work");
+            Assert.True(doc.Save());
+            var path = doc.Path;
+            doc.Dispose();
+            Assert.Equal(0, Plugin.DocumentSettings.Count);
+
+            var reopened = RhinoDoc.Open(path, out _);
+            Assert.Equal(300, Plugin.DocumentSettings.GetDefaultDPI());
+            Assert.Equal("/tmp/valvino-work", reopened.GetWorkingFolder());
+        });
+
+        [Fact]
+        public void Document_settings_of_another_chunk_version_or_an_import_are_ignored_and_a_bad_mode_is_repaired() => Host.Run(() =>
+        {
+            var doc = Host.OpenExample();
+            doc.SetDefaultDPI(300);
+            Plugin.DocumentSettings.Set(Data.SettingKeys.SETTINGS_RESOLUTION_MODE_KEY, "Sharpest");
+            doc.Save();
+            var path = doc.Path;
+            doc.Dispose();
+
+            var json = JObject.Parse(File.ReadAllText(path));
+            var data = Convert.FromBase64String((string)json["PlugInData"]["TELSAZO.Palette"]);
+            RhinoDoc.Open(path, out _).Dispose();
+            Assert.Equal(0, Plugin.DocumentSettings.Count);
+
+            // The bad mode came back with the document and was repaired on open.
+            var reopened = RhinoDoc.Open(path, out _);
+            Assert.Equal(ResolutionMode.Auto, Plugin.DocumentSettings.GetEnumValue<ResolutionMode>(Data.SettingKeys.SETTINGS_RESOLUTION_MODE_KEY));
+            reopened.Dispose();
+
+            data[0] = 2; // chunk version 2.0
+            json["PlugInData"]["TELSAZO.Palette"] = Convert.ToBase64String(data);
+            File.WriteAllText(path, json.ToString());
+            RhinoDoc.Open(path, out _);
+            Assert.Equal(150, Plugin.DocumentSettings.GetDefaultDPI());
+
+            var reader = typeof(Rhino.FileIO.BinaryArchiveReader).GetConstructors(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)[0];
+            data[0] = 1;
+            Host.Call(Plugin, "ReadDocument", RhinoDoc.ActiveDoc, reader.Invoke(new object[] { new MemoryStream(data) }), new Rhino.FileIO.FileReadOptions { ImportMode = true });
+            Assert.Equal(150, Plugin.DocumentSettings.GetDefaultDPI());
+        });
+
+        [Fact]
+        public void Licensed_commands_answer_with_the_licence_message() => Host.Run(() =>
+        {
+            Host.OpenExample();
+            foreach (var name in new[] { "DLPEUpdateAsync", "DLPETemplate", "DLPELicenseManager", "DLPEApplyBushSettings" })
+            {
+                var history = Host.History();
+                Assert.False(RhinoApp.RunScript($"_-{name} _Enter", false));
+                Assert.Contains(Language.strings.LicenseNotValid, history());
+            }
+        });
+
+        [Fact]
+        public void UpdateAsync_batch_exports_the_layers_and_queues_the_full_layouts() => Host.Run(() =>
+        {
+            var doc = Host.OpenExample();
+            var history = Host.History();
+            Assert.Equal(Result.Success, Host.Licensed("DLPEUpdateAsync", RunMode.Scripted, "_Mode=Batch _Enter"));
+
+            var working = doc.GetInferredWorkingFolder();
+            Assert.Equal(Path.Combine(Path.GetDirectoryName(doc.Path), "Example_valvino"), working);
+            foreach (var layout in new[] { "A3 Plan", "A4 Planting" })
+            {
+                var folder = Path.Combine(working, layout);
+                var rows = JObject.Parse(File.ReadAllText(Path.Combine(folder, "instructions.json")))["MappingRows"];
+                Assert.Equal(2 + doc.Layers.Count(l => !l.IsDeleted), rows.Count());
+                Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, "linework.pdf")));
+                Assert.Contains("detail Plan", File.ReadAllText(Path.Combine(folder, "linework.pdf")).Replace("\\(", "("));
+                Assert.True(File.Exists(Path.Combine(folder, "detail-mask.pdf")));
+            }
+            // Only the Full layout is composited; the job ends in the library's error path.
+            Assert.Single(history().Split('\n'), l => l.StartsWith(Language.strings.Enqueuing));
+            Assert.True(Host.Pump(() => history().Contains(Language.strings.FinishedBackgroundProcessing)));
+            Assert.Contains("Error automating Photoshop", history());
+        });
+
+        [Fact]
+        public void UpdateAsync_single_needs_a_layout_and_exports_only_the_listed_layers() => Host.Run(() =>
+        {
+            var doc = Host.OpenExample();
+            doc.Views.ActiveView = doc.Views.Find("Top", false);
+            Assert.Equal(Result.Failure, Host.Licensed("DLPEUpdateAsync", RunMode.Scripted, "_Mode=Single _Enter"));
+
+            var page = Page(doc, "A4 Planting");
+            doc.Views.ActiveView = page;
+            var planting = doc.Layers.First(l => l.Name == "Planting");
+            planting.SetExportModeByLayoutId(page.MainViewport.Id, LayerExportMode.Verbatim);
+            var history = Host.History();
+            Assert.Equal(Result.Success, Host.Licensed("DLPEUpdateAsync", RunMode.Scripted, $"_Mode=Single _Override=Full _LayerIndexList {planting.Index} _Enter"));
+            Assert.True(File.Exists(planting.GetUniqueLayerFilePath(page.GetInferredPdfExportFolder())));
+            Assert.Contains(string.Format(Language.strings.X_EnqueuedLocalGraphicJob, "A4 Planting"), history());
+        });
+
+        [Fact]
+        public void Template_scripted_queues_a_prepare_template_job_for_the_composition() => Host.Run(() =>
+        {
+            var doc = Host.OpenExample();
+            var page = Page(doc, "A3 Plan");
+            var target = Path.Combine(Path.GetDirectoryName(doc.Path), "Saved.psdt");
+            var words = $"\"{target}\" \"{page.MainViewport.Id}\" _Enter";
+            Assert.Equal(Result.Failure, Host.Licensed("DLPETemplate", RunMode.Scripted, words));
+
+            Directory.CreateDirectory(doc.GetInferredWorkingFolder());
+            File.WriteAllText(page.GetCompositionFilePath(), string.Empty);
+            var history = Host.History();
+            Assert.Equal(Result.Success, Host.Licensed("DLPETemplate", RunMode.Scripted, words));
+            Assert.Contains(page.GetCompositionFilePath(), history());
+            Assert.True(Host.Pump(() => history().Contains(Language.strings.FinishedBackgroundProcessing)));
+        });
+
+        [Fact]
+        public void Background_queue_skips_a_waiting_duplicate_runs_its_jobs_and_reports_progress() => Host.Run(() =>
+        {
+            var doc = Host.OpenExample();
+            var page = Page(doc, "A3 Plan");
+            var history = Host.History();
+            // The same job is already waiting for the worker.
+            Host.Field<System.Collections.Generic.Queue<QueueJob>>(Plugin, "_background_job_queue").Enqueue(new QueueJob
+            {
+                Action = QueueJob.JobType.UpdatePhotoshop, InstanceId = doc.RuntimeSerialNumber, ViewportId = page.MainViewport.Id,
+                RuntimeSerialNumber = doc.RuntimeSerialNumber, TemplateFilePath = page.GetTemplatePath(), WorkingFilePath = page.GetCompositionFilePath(),
+                DPI = page.GetDPIForJobQueue(), Height = page.GetPixelHeight(), Width = page.GetPixelWidth()
+            });
+            Plugin.EnqueueBackgroundUpdatePhotoshopTask(page, QueueMode.Local);
+            Plugin.EnqueueBackgroundUpdatePhotoshopTask(Page(doc, "A4 Planting"), QueueMode.Remote);
+            Assert.Equal(ProcessingStatus.Queued, page.GetProcessingStatus());
+            Assert.Contains($"{Language.strings.Count}:1", history());
+            Assert.True(Host.Pump(() => history().Contains(Language.strings.FinishedBackgroundProcessing)));
+            Assert.Single(history().Split('\n'), l => l.StartsWith("Error automating Photoshop"));
+            Assert.Equal(ProcessingStatus.Flattening, page.GetProcessingStatus());
+            Assert.DoesNotContain("A4 Planting.psd", history());
+        });
+
+        [Fact]
+        public void Finished_layouts_get_their_background_image_on_idle() => Host.Run(() =>
+        {
+            var doc = Host.OpenExample();
+            var page = Page(doc, "A3 Plan");
+            Directory.CreateDirectory(doc.GetInferredWorkingFolder());
+            File.WriteAllText(page.GetBitmapFilePath(), "jpg");
+            var queue = Host.Field<System.Collections.Generic.Queue<Guid>>(Plugin, "_background_refresh_queue");
+            queue.Enqueue(page.MainViewport.Id);
+            RhinoApp.RaiseIdle();
+            Assert.Equal(page.GetBitmapFilePath(), page.ActiveViewport.TraceImage);
+            Assert.Equal(ProcessingStatus.Complete, page.GetProcessingStatus());
+        });
+
+        [Fact]
+        public void ApplyBushSettings_sets_the_office_settings() => Host.Run(() =>
+        {
+            Host.OpenExample();
+            Plugin.Settings.SetDefaultDPI(600);
+            var history = Host.History();
+            Assert.Equal(Result.Success, Host.Licensed("DLPEApplyBushSettings", RunMode.Interactive));
+            Assert.Equal(Properties.Settings.Default.BushPSTemplateDirectory, Plugin.Settings.GetDefaultTemplateDirectory());
+            Assert.Equal("HATCH", Plugin.Settings.GetLayerNameFilterExpression());
+            Assert.Equal(150, Plugin.Settings.GetDefaultDPI());
+            Assert.Contains(Language.strings.MSGSettingsApplied, history());
+        });
+
+        [Fact]
+        public void FactoryReset_forgets_the_EULA_and_restores_the_defaults() => Host.Run(() =>
+        {
+            Host.OpenExample();
+            Plugin.Settings.SetLayerNameFilterExpression("WALLS");
+            Assert.True(RhinoApp.RunScript("DLPEFactoryReset", false));
+            Assert.False(Plugin.Settings.Keys.Contains(Data.SettingKeys.EULA_ACCEPTANCE_KEY));
+            Assert.Equal(string.Empty, Plugin.Settings.GetLayerNameFilterExpression());
+        });
+
+        [Fact]
+        public void EULA_is_asked_before_a_command_and_Agree_needs_the_tick() => Host.Run(() =>
+        {
+            Host.OpenExample(acceptEula: false);
+            TELSAZO.Licensing.EULAManagement.ResetEULAAcceptanceMetadata(Host.Plugin);
+            Host.WhenShown(Language.strings.EULAViewTitle, form => Host.Click(form, Language.strings.Disagree));
+            Assert.False(RhinoApp.RunScript("DLPEAbout", false));
+            Assert.False(Plugin.Settings.Keys.Contains(Data.SettingKeys.EULA_ACCEPTANCE_KEY));
+
+            bool agreeEnabledBeforeTick = true;
+            Host.WhenShown(Language.strings.EULAViewTitle, form =>
+            {
+                var agree = Host.Find<System.Windows.Forms.Button>(form, Language.strings.Agree);
+                agreeEnabledBeforeTick = agree.Enabled;
+                Host.Click(Host.Find<System.Windows.Forms.CheckBox>(form));
+                Host.Click(agree);
+                Host.WhenShown("", about => about.Close(), except: Language.strings.EULAViewTitle);
+            });
+            Assert.True(RhinoApp.RunScript("DLPEAbout", false));
+            Assert.False(agreeEnabledBeforeTick);
+            Assert.Contains(Data.SettingKeys.EULA_ACCEPTANCE_KEY, Plugin.Settings.Keys);
+        });
+
+        [Fact]
+        public void Options_page_shows_and_applies_the_plug_in_settings() => Host.Run(() =>
+        {
+            Host.OpenExample();
+            var page = Plugin.GetOptionsPages().Single();
+            var control = page.PageControl;
+            Plugin.Settings.SetDefaultDPI(200);
+            page.OnActivate(true);
+            var dpi = Host.Field<Eto.Forms.NumericStepper>(control, "nsCustomDPI");
+            Assert.Equal(200, dpi.Value);
+            dpi.Value = 5000;
+            Host.Field<Eto.Forms.TextBox>(control, "tbLayerNameFilterExpression").Text = "PLANTING";
+            Assert.True(page.OnApply());
+            Assert.Equal(1200, Plugin.Settings.GetDefaultDPI());
+            Assert.Equal("PLANTING", Plugin.Settings.GetLayerNameFilterExpression());
+        });
+
+        [Fact]
+        public void Document_properties_page_shows_and_applies_the_document_settings() => Host.Run(() =>
+        {
+            var doc = Host.OpenExample();
+            doc.SetDefaultDPI(250);
+            var page = Plugin.GetDocumentPropertiesPages(doc).Single();
+            var control = page.PageControl;
+            page.OnActivate(true);
+            var dpi = Host.Field<Eto.Forms.NumericStepper>(control, "nsDefaultDPI");
+            Assert.Equal(250, dpi.Value);
+            dpi.Value = 400;
+            Host.Field<Eto.Forms.EnumDropDown<WorkingFolderMode>>(control, "eddWorkingFolderMode").SelectedValue = WorkingFolderMode.Custom;
+            Assert.True(page.OnApply());
+            Assert.Equal(400, Plugin.DocumentSettings.GetDefaultDPI());
+            Assert.Equal(WorkingFolderMode.Custom, Plugin.DocumentSettings.GetWorkingFolderMode());
+        });
+    }
+}
