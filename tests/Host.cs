@@ -7,6 +7,7 @@ using System.Threading;
 using Rhino;
 using Rhino.Commands;
 using Rhino.PlugIns;
+using TELSAZO.Palette.Extensions;
 using swf = System.Windows.Forms;
 
 namespace TELSAZO.Palette.Tests
@@ -77,6 +78,9 @@ namespace TELSAZO.Palette.Tests
             var path = Path.Combine(folder, "Example.3dm");
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Example.3dm"), path);
             if (acceptEula) TELSAZO.Licensing.EULAManagement.SetEULAAcceptanceMetadata(Plugin, "1.0");
+            // Settings a test changed don't reach the next one.
+            Plugin.Settings.ApplyDefaultSettings(true);
+            Plugin.Settings.SetDefaultDPI(150);
             return RhinoDoc.Open(path, out _);
         }
 
@@ -108,7 +112,7 @@ namespace TELSAZO.Palette.Tests
 
         public static T Find<T>(swf.Control parent, string text = null) where T : swf.Control =>
             parent.Controls.Cast<swf.Control>().SelectMany(c => new[] { c as T }.Concat(new[] { Find<T>(c, text) }))
-                .FirstOrDefault(c => c != null && (text == null || c.Text == text));
+                .FirstOrDefault(c => c != null && (text == null || c.Text.Replace("&", "") == text));
 
         public static void Click(swf.Form form, string text) => Click(Find<swf.Button>(form, text));
         public static void Click(swf.Control control) =>

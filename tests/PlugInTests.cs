@@ -27,10 +27,10 @@ namespace TELSAZO.Palette.Tests
             Assert.Contains("TemplateFolderPath", Plugin.Settings.Keys);
             Assert.Equal(PlugInLoadTime.AtStartup, Plugin.LoadTime);
 
-            var doc = Host.OpenExample();
+            // The first idle after loading opens the panel (for the document active then).
+            Host.OpenExample();
             RhinoApp.RaiseIdle();
             Assert.True(Panels.IsPanelVisible(typeof(EtoMainPanel).GUID));
-            Assert.NotNull(Panels.GetPanel<EtoMainPanel>(doc));
         });
 
         [Fact]

@@ -43,7 +43,7 @@ namespace Eto.StandIn.WinForms
         Image _image;
         protected override swf.Button CreateControl()
         {
-            var button = new swf.Button { UseMnemonic = false };
+            var button = new swf.Button();
             button.Click += (s, e) => Callback.OnClick(Widget, EventArgs.Empty);
             return button;
         }
@@ -372,5 +372,62 @@ namespace Eto.StandIn.WinForms
         public void CommitTextComposition() { }
         public bool SupportsCreateGraphics => true;
         public bool CanFocus { get; set; }
+    }
+}
+
+namespace Eto.StandIn.WinForms
+{
+    /// <summary>Eto's fixed mask over .NET's own MaskedTextProvider.</summary>
+    public class FixedMaskedTextProviderHandler : FixedMaskedTextProvider.IHandler
+    {
+        System.ComponentModel.MaskedTextProvider _provider;
+        public void Create(string mask, System.Globalization.CultureInfo culture, bool allowPromptAsInput, bool asciiOnly) =>
+            _provider = new System.ComponentModel.MaskedTextProvider(mask, culture, allowPromptAsInput, '_', '\0', asciiOnly);
+        public System.Globalization.CultureInfo Culture => _provider.Culture;
+        public string Mask => _provider.Mask;
+        public bool AllowPromptAsInput => _provider.AllowPromptAsInput;
+        public bool AsciiOnly => _provider.AsciiOnly;
+        public bool IsPassword { get => _provider.IsPassword; set => _provider.IsPassword = value; }
+        public char PromptChar { get => _provider.PromptChar; set => _provider.PromptChar = value; }
+        public char PasswordChar { get => _provider.PasswordChar; set => _provider.PasswordChar = value; }
+        public bool IncludeLiterals { get => _provider.IncludeLiterals; set => _provider.IncludeLiterals = value; }
+        public bool IncludePrompt { get => _provider.IncludePrompt; set => _provider.IncludePrompt = value; }
+        public bool SkipLiterals { get => _provider.SkipLiterals; set => _provider.SkipLiterals = value; }
+        public bool AutoAdvance { get; set; } = true;
+        public bool MaskFull => _provider.MaskFull;
+
+        public bool Insert(char character, ref int position)
+        {
+            if (!_provider.InsertAt(character, position, out var end, out _)) return false;
+            position = end + 1;
+            return true;
+        }
+        public bool Replace(char character, ref int position)
+        {
+            if (!_provider.Replace(character, position, out var end, out _)) return false;
+            position = end + 1;
+            return true;
+        }
+        public bool Delete(ref int position, int length, bool forward)
+        {
+            if (length == 0)
+            {
+                if (!forward) position--;
+                length = 1;
+            }
+            if (position < 0 || position >= _provider.Length) { position = Math.Max(0, position); return false; }
+            return _provider.RemoveAt(position, Math.Min(_provider.Length - 1, position + length - 1));
+        }
+        public bool Clear(ref int position, int length, bool forward) => Delete(ref position, length, forward);
+        public void CommitText() { }
+        public string DisplayText => _provider.ToDisplayString();
+        public string Text
+        {
+            get => _provider.ToString(IncludePrompt, IncludeLiterals);
+            set { _provider.Clear(); if (!string.IsNullOrEmpty(value)) _provider.Set(value); }
+        }
+        public bool MaskCompleted => _provider.MaskCompleted;
+        public IEnumerable<int> EditPositions => Enumerable.Range(0, _provider.Length).Where(_provider.IsEditPosition);
+        public bool IsEmpty => _provider.AssignedEditPositionCount == 0;
     }
 }

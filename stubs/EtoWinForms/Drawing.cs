@@ -241,3 +241,26 @@ namespace Eto.StandIn.WinForms
         public void Create(System.IO.Stream stream) => Control = new swf.Cursor(stream);
     }
 }
+
+namespace Eto.StandIn.WinForms
+{
+    /// <summary>System icons drawn plainly: a coloured disc for each kind of message.</summary>
+    public class SystemIconsHandler : SystemIcons.IHandler
+    {
+        public Icon GetFileIcon(string fileName, SystemIconSize size) => Get(SystemIconType.OpenDirectory, size);
+        public Icon Get(SystemIconType type, SystemIconSize size)
+        {
+            var pixels = size == SystemIconSize.Small ? 16 : 32;
+            var bitmap = new sd.Bitmap(pixels, pixels);
+            var colour = type == SystemIconType.Error ? sd.Color.Firebrick : type == SystemIconType.Warning ? sd.Color.Goldenrod
+                : type == SystemIconType.Question ? sd.Color.SteelBlue : sd.Color.SlateGray;
+            using (var g = sd.Graphics.FromImage(bitmap))
+            using (var brush = new sd.SolidBrush(colour))
+            {
+                g.SmoothingMode = sd.Drawing2D.SmoothingMode.AntiAlias;
+                g.FillEllipse(brush, 1, 1, pixels - 2, pixels - 2);
+            }
+            return new Icon(new IconHandler { Control = new List<IconFrame> { IconFrame.FromControlObject(1, bitmap) } });
+        }
+    }
+}

@@ -53,6 +53,8 @@ namespace Eto.StandIn.WinForms
             Add<Screen.IScreensHandler>(() => new ScreensHandler());
             Add<Screen.IHandler>(() => new ScreenHandler());
             Add<Cursor.IHandler>(() => new CursorHandler());
+            Add<SystemIcons.IHandler>(() => new SystemIconsHandler());
+            Add<FixedMaskedTextProvider.IHandler>(() => new FixedMaskedTextProviderHandler());
             Add<Splitter.IHandler>(() => new SplitterHandler());
             Add<TabControl.IHandler>(() => new TabControlHandler());
             Add<TabPage.IHandler>(() => new TabPageHandler());
