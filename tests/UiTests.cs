@@ -156,15 +156,27 @@ namespace TELSAZO.Palette.Tests
         });
 
         [Fact]
-        public void Support_dialog_sends_the_error_with_the_comment() => Host.Run(() =>
+        public void An_error_in_a_command_opens_the_support_dialog_which_sends_the_comment() => Host.Run(() =>
         {
-            var doc = Host.OpenExample();
-            var logged = "";
-            Logging.Logger.Log.InternalEvent += (s, e) => logged += e.ToString();
-            var support = new EtoSupport(doc, new InvalidOperationException("boom"));
-            Host.Field<TextArea>(support, "taComment").Text = "it broke while exporting";
-            Host.Field<Button>(support, "btnSend").PerformClick();
-            Assert.Equal(DialogResult.Ok, support.Result);
+            Host.OpenExample();
+            // A 32-bit Photoshop is looked up by ProgID, which Mono can't do: the about box fails.
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Adobe\Photoshop\140.0")) { }
+            try
+            {
+                var comment = "";
+                Host.WhenShown(Language.strings.Support, form =>
+                {
+                    Host.Find<swf.TextBox>(form).Text = "it broke while opening the about box";
+                    comment = Host.Find<swf.TextBox>(form).Text;
+                    Host.Click(form, Language.strings.Send);
+                });
+                Assert.False(RhinoApp.RunScript("DLPEAbout", false));
+                Assert.Equal("it broke while opening the about box", comment);
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"Software\Adobe");
+            }
         });
     }
 }
