@@ -43,6 +43,8 @@ namespace TELSAZO.Palette.Tests
                 {
                     swf.Application.SetUnhandledExceptionMode(swf.UnhandledExceptionMode.ThrowException);
                     new Eto.Forms.Application(new Eto.StandIn.WinForms.Platform());
+                    // As in the host's run loop: background work reports back on this thread.
+                    SynchronizationContext.SetSynchronizationContext(new swf.WindowsFormsSynchronizationContext());
                     Plugin = PlugIn.Load(typeof(ValviNoPlugIn).Assembly);
                 }
                 catch (Exception ex) { failed = ex; }
