@@ -172,9 +172,10 @@ namespace Eto.StandIn.WinForms
         public bool ShowStepper { get => _buttons.Visible; set => _buttons.Visible = value; }
     }
 
-    public class TextAreaHandler : WinControl<swf.TextBox, TextArea, TextArea.ICallback>, TextArea.IHandler
+    /// <summary>A multi-line text box, plain or rich.</summary>
+    public abstract class TextAreaBase<TNative, TWidget, TCallback> : WinControl<TNative, TWidget, TCallback>
+        where TNative : swf.TextBoxBase where TWidget : TextArea where TCallback : TextArea.ICallback
     {
-        protected override swf.TextBox CreateControl() => new swf.TextBox { Multiline = true, ScrollBars = swf.ScrollBars.Vertical, WordWrap = true };
         public string Text { get => Control.Text; set => Control.Text = value ?? string.Empty; }
         public Color TextColor { get => Control.ForeColor.ToEto(); set => Control.ForeColor = value.ToSD(); }
         public bool ReadOnly { get => Control.ReadOnly; set => Control.ReadOnly = value; }
@@ -183,7 +184,7 @@ namespace Eto.StandIn.WinForms
         public Range<int> Selection { get => Range.FromLength(Control.SelectionStart, Control.SelectionLength); set { Control.SelectionStart = value.Start; Control.SelectionLength = value.Length(); } }
         public int CaretIndex { get => Control.SelectionStart; set => Control.SelectionStart = value; }
         public bool AcceptsTab { get => Control.AcceptsTab; set => Control.AcceptsTab = value; }
-        public bool AcceptsReturn { get => Control.AcceptsReturn; set => Control.AcceptsReturn = value; }
+        public virtual bool AcceptsReturn { get; set; } = true;
         public TextReplacements TextReplacements { get; set; }
         public TextReplacements SupportedTextReplacements => TextReplacements.None;
         public TextAlignment TextAlignment { get; set; }
@@ -196,7 +197,6 @@ namespace Eto.StandIn.WinForms
         public void ScrollTo(Range<int> range) { Control.SelectionStart = range.Start; Control.ScrollToCaret(); }
         public void ScrollToStart() => ScrollTo(Range.FromLength(0, 0));
         public void ScrollToEnd() => ScrollTo(Range.FromLength(Control.TextLength, 0));
-        protected override Size Natural(Size available) => new Size(200, 80);
         public override void AttachEvent(string id)
         {
             if (id == TextControl.TextChangedEvent) Control.TextChanged += (s, e) => Callback.OnTextChanged(Widget, EventArgs.Empty);
@@ -204,31 +204,17 @@ namespace Eto.StandIn.WinForms
         }
     }
 
+    public class TextAreaHandler : TextAreaBase<swf.TextBox, TextArea, TextArea.ICallback>, TextArea.IHandler
+    {
+        protected override swf.TextBox CreateControl() => new swf.TextBox { Multiline = true, ScrollBars = swf.ScrollBars.Vertical, WordWrap = true };
+        public override bool AcceptsReturn { get => Control.AcceptsReturn; set => Control.AcceptsReturn = value; }
+        protected override Size Natural(Size available) => new Size(200, 80);
+    }
+
     /// <summary>Rich text: RTF in, plain formatting calls kept to what a reader needs.</summary>
-    public class RichTextAreaHandler : WinControl<swf.RichTextBox, RichTextArea, RichTextArea.ICallback>, RichTextArea.IHandler, ITextBuffer
+    public class RichTextAreaHandler : TextAreaBase<swf.RichTextBox, RichTextArea, RichTextArea.ICallback>, RichTextArea.IHandler, ITextBuffer
     {
         protected override swf.RichTextBox CreateControl() => new swf.RichTextBox();
-        public string Text { get => Control.Text; set => Control.Text = value ?? string.Empty; }
-        public Color TextColor { get => Control.ForeColor.ToEto(); set => Control.ForeColor = value.ToSD(); }
-        public bool ReadOnly { get => Control.ReadOnly; set => Control.ReadOnly = value; }
-        public bool Wrap { get => Control.WordWrap; set => Control.WordWrap = value; }
-        public string SelectedText { get => Control.SelectedText; set => Control.SelectedText = value; }
-        public Range<int> Selection { get => Range.FromLength(Control.SelectionStart, Control.SelectionLength); set { Control.SelectionStart = value.Start; Control.SelectionLength = value.Length(); } }
-        public int CaretIndex { get => Control.SelectionStart; set => Control.SelectionStart = value; }
-        public bool AcceptsTab { get => Control.AcceptsTab; set => Control.AcceptsTab = value; }
-        public bool AcceptsReturn { get; set; } = true;
-        public TextReplacements TextReplacements { get; set; }
-        public TextReplacements SupportedTextReplacements => TextReplacements.None;
-        public TextAlignment TextAlignment { get; set; }
-        public bool SpellCheck { get; set; }
-        public bool SpellCheckIsSupported => false;
-        public BorderType Border { get; set; } = BorderType.Bezel;
-        public int TextLength => Control.TextLength;
-        public void Append(string text, bool scrollToCursor) => Control.AppendText(text);
-        public void SelectAll() => Control.SelectAll();
-        public void ScrollTo(Range<int> range) { Control.SelectionStart = range.Start; Control.ScrollToCaret(); }
-        public void ScrollToStart() => ScrollTo(Range.FromLength(0, 0));
-        public void ScrollToEnd() => ScrollTo(Range.FromLength(Control.TextLength, 0));
         public bool SelectionBold { get; set; }
         public bool SelectionItalic { get; set; }
         public bool SelectionUnderline { get; set; }
@@ -264,11 +250,6 @@ namespace Eto.StandIn.WinForms
             var writer = new StreamWriter(stream);
             writer.Write(format == RichTextAreaFormat.Rtf ? Control.Rtf : Control.Text);
             writer.Flush();
-        }
-        public override void AttachEvent(string id)
-        {
-            if (id == TextControl.TextChangedEvent) Control.TextChanged += (s, e) => Callback.OnTextChanged(Widget, EventArgs.Empty);
-            else base.AttachEvent(id);
         }
     }
 
