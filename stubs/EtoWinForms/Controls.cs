@@ -412,3 +412,15 @@ namespace Eto.StandIn.WinForms
         public bool IsEmpty => _provider.AssignedEditPositionCount == 0;
     }
 }
+
+namespace Eto.StandIn.WinForms
+{
+    public class KeyboardHandler : Keyboard.IHandler
+    {
+        // Mono can read the Caps Lock state only; typing always inserts.
+        public bool IsKeyLocked(Keys key) => key == Keys.CapsLock && swf.Control.IsKeyLocked(swf.Keys.CapsLock);
+        public IEnumerable<Keys> SupportedLockKeys => new[] { Keys.CapsLock };
+        public Keys Modifiers => swf.Control.ModifierKeys.ToEto();
+        public event EventHandler<EventArgs> ModifiersChanged { add { } remove { } }
+    }
+}

@@ -54,6 +54,7 @@ namespace Eto.StandIn.WinForms
             Add<Screen.IHandler>(() => new ScreenHandler());
             Add<Cursor.IHandler>(() => new CursorHandler());
             Add<SystemIcons.IHandler>(() => new SystemIconsHandler());
+            Add<Keyboard.IHandler>(() => new KeyboardHandler());
             Add<FixedMaskedTextProvider.IHandler>(() => new FixedMaskedTextProviderHandler());
             Add<Splitter.IHandler>(() => new SplitterHandler());
             Add<TabControl.IHandler>(() => new TabControlHandler());
