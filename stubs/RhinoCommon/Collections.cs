@@ -49,7 +49,6 @@ namespace Rhino.Collections
         public bool TryGetInteger(string key, out int value) => TryGet(key, out value);
         public bool TryGetBool(string key, out bool value) => TryGet(key, out value);
         public bool TryGetDouble(string key, out double value) => TryGet(key, out value);
-        public bool TryGetGuid(string key, out Guid value) => TryGet(key, out value);
 
         // Enums are kept as their names, so a stored name that the enum no longer has throws on read.
         public bool SetEnumValue<T>(string key, T enumValue) where T : struct, IConvertible => Set(key, enumValue.ToString());

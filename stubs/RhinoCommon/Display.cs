@@ -120,7 +120,6 @@ namespace Rhino.Display
         }
         public double PageWidth { get; set; }
         public double PageHeight { get; set; }
-        public int PageNumber => Array.IndexOf(Document.Views.GetPageViews(), this);
         public Guid ActiveDetailId => _active_detail_id;
         public DetailViewObject ActiveDetail => GetDetailViews().FirstOrDefault(d => d.Id == _active_detail_id);
         public override RhinoViewport ActiveViewport => ActiveDetail?.Viewport ?? MainViewport;

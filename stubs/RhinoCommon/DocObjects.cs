@@ -76,8 +76,6 @@ namespace Rhino.DocObjects
 
         public void SetPerViewportVisible(Guid viewportId, bool visible) => _per_viewport_visible[viewportId] = visible;
         public void SetPerViewportPersistentVisibility(Guid viewportId, bool persistentVisibility) => _per_viewport_visible[viewportId] = persistentVisibility;
-        public void DeletePerViewportSettings(Guid viewportId) => _per_viewport_visible.Remove(viewportId);
-        public bool CommitChanges() => true;
         public override string ToString() => FullPath;
     }
 
@@ -101,7 +99,6 @@ namespace Rhino.DocObjects
         public bool IsDeleted { get; internal set; }
         public bool IsHidden { get; internal set; }
         public bool IsLocked { get; internal set; }
-        public bool IsNormal => !IsHidden && !IsLocked;
         /// <summary>Geometry that belongs to a block definition rather than to the document's objects.</summary>
         public bool IsInstanceDefinitionGeometry { get; internal set; }
         public bool Visible => !IsHidden && !IsDeleted && Document.Layers[Attributes.LayerIndex].IsVisible;
@@ -147,7 +144,6 @@ namespace Rhino.DocObjects
         }
         public override ObjectType ObjectType => ObjectType.Detail;
         public new DetailView Geometry => (DetailView)base.Geometry;
-        public DetailView DetailGeometry => Geometry;
         public RhinoViewport Viewport { get; }
     }
 
@@ -208,7 +204,6 @@ namespace Rhino.DocObjects
         public bool HiddenObjects { get; set; }
         public bool DeletedObjects { get; set; }
         public bool VisibleFilter { get; set; }
-        public bool IdefObjects { get; set; }
         public ObjectType ObjectTypeFilter { get; set; } = ObjectType.AnyObject;
         public int LayerIndexFilter { get; set; } = -1;
         public RhinoViewport ViewportFilter { get; set; }

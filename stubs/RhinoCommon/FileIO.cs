@@ -25,7 +25,6 @@ namespace Rhino.FileIO
     {
         public bool ImportMode { get; set; }
         public bool ImportReferenceMode { get; set; }
-        public bool OpenMode { get; set; } = true;
     }
 
     public class BinaryArchiveWriter
@@ -35,7 +34,6 @@ namespace Rhino.FileIO
 
         public void Write3dmChunkVersion(int major, int minor) { _writer.Write(major); _writer.Write(minor); }
         public void WriteString(string value) { _writer.Write(value != null); if (value != null) _writer.Write(value); }
-        public void WriteInt(int value) => _writer.Write(value);
 
         public void WriteDictionary(ArchivableDictionary dictionary)
         {
@@ -66,7 +64,6 @@ namespace Rhino.FileIO
 
         public void Read3dmChunkVersion(out int major, out int minor) { major = _reader.ReadInt32(); minor = _reader.ReadInt32(); }
         public string ReadString() => _reader.ReadBoolean() ? _reader.ReadString() : null;
-        public int ReadInt() => _reader.ReadInt32();
 
         public ArchivableDictionary ReadDictionary()
         {

@@ -40,12 +40,6 @@ namespace Rhino.Geometry
         double[] _m;
         double[] M => _m ?? (_m = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
         public static Transform Identity => new Transform();
-        public static Transform Translation(double dx, double dy, double dz)
-        {
-            var t = new Transform();
-            t.M[3] = dx; t.M[7] = dy; t.M[11] = dz;
-            return t;
-        }
         public static Transform FromArray(double[] values) { var t = new Transform(); if (values != null && values.Length == 16) t._m = (double[])values.Clone(); return t; }
         public double[] ToArray() => (double[])M.Clone();
         public static Transform Multiply(Transform a, Transform b)

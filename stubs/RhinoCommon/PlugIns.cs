@@ -105,7 +105,6 @@ namespace Rhino.Commands
     public abstract class Command
     {
         public abstract string EnglishName { get; }
-        public virtual string LocalName => EnglishName;
         public PlugIns.PlugIn PlugIn { get; internal set; }
         public PersistentSettings Settings => PlugIn.Settings.Child("Commands").Child(EnglishName);
 

@@ -58,7 +58,6 @@ namespace Rhino
         }
         public static void WriteLine(string message) => Write(message + Environment.NewLine);
         public static void WriteLine(string format, params object[] args) => WriteLine(string.Format(format, args));
-        public static void ClearCommandHistoryWindow() { lock (_history) _history.Clear(); }
 
         public static event EventHandler Idle;
         /// <summary>The host's idle loop calls this when it has nothing else to do.</summary>
@@ -106,7 +105,6 @@ namespace Rhino
     {
         public DocumentEventArgs(RhinoDoc doc) { Document = doc; }
         public RhinoDoc Document { get; }
-        public uint DocumentSerialNumber => Document.RuntimeSerialNumber;
     }
 
     public class DocumentOpenEventArgs : DocumentEventArgs
@@ -124,7 +122,6 @@ namespace Rhino
     {
         public DocumentSaveEventArgs(RhinoDoc doc, string fileName) : base(doc) { FileName = fileName; }
         public string FileName { get; }
-        public bool ExportSelected => false;
     }
 
     public class RhinoDoc : IDisposable
@@ -263,7 +260,6 @@ namespace Rhino
         }
 
         public ICollection<string> Keys => Values.Keys;
-        public bool ContainsModifiedValues => Values.Count > 0;
 
         void Set(string key, string value) { Values[key] = value; Save(); }
         bool TryGet(string key, out string value) => Values.TryGetValue(key, out value) || _defaults.TryGetValue(key, out value);

@@ -82,8 +82,6 @@ namespace Rhino.DocObjects.Tables
 
         public Guid AddHatch(Hatch hatch, ObjectAttributes attributes) =>
             Add(new HatchObject(Document, (Hatch)hatch.Duplicate(), attributes?.Duplicate())).Id;
-        public Guid AddCurve(Curve curve, ObjectAttributes attributes) =>
-            Add(new RhinoObject(Document, curve.Duplicate(), attributes?.Duplicate())).Id;
 
         public RhinoObject Find(Guid id) => All.FirstOrDefault(o => o.Id == id && !o.IsDeleted);
         public RhinoObject[] FindByLayer(Layer layer) => All.Where(o => !o.IsDeleted && o.Attributes.LayerIndex == layer.Index).ToArray();
@@ -182,8 +180,6 @@ namespace Rhino.DocObjects.Tables
         internal T Add<T>(T view) where T : RhinoView { Views.Add(view); return view; }
         public RhinoPageView[] GetPageViews() => Views.OfType<RhinoPageView>().ToArray();
         public RhinoView[] GetStandardRhinoViews() => Views.Where(v => !(v is RhinoPageView)).ToArray();
-        public RhinoView[] GetViewList(bool includeStandardViews, bool includePageViews) =>
-            Views.Where(v => v is RhinoPageView ? includePageViews : includeStandardViews).ToArray();
         public RhinoView Find(Guid mainViewportId) => Views.FirstOrDefault(v => v.MainViewport.Id == mainViewportId);
         public RhinoView Find(string mainViewportName, bool compareCase) =>
             Views.FirstOrDefault(v => string.Equals(v.MainViewport.Name, mainViewportName, compareCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));

@@ -60,7 +60,6 @@ namespace Rhino.UI
         public static void RegisterPanel(PlugIn plugin, Type panelType, string caption, System.Drawing.Icon icon) =>
             _registered[panelType.GUID] = new Registration { PlugIn = plugin, Type = panelType, Caption = caption, Icon = icon };
 
-        public static Guid[] RegisteredPanels => _registered.Keys.ToArray();
         public static bool IsPanelVisible(Guid panelId) => _visible.Contains(panelId);
 
         public static void OpenPanel(Guid panelId)
@@ -76,13 +75,6 @@ namespace Rhino.UI
             _visible.Add(panelId);
             (panel as IPanel)?.PanelShown(doc.RuntimeSerialNumber, ShowPanelReason.Show);
             Opened?.Invoke(null, new PanelOpenedEventArgs(registration.Caption, panel as Control, doc));
-        }
-
-        public static void ClosePanel(Guid panelId)
-        {
-            if (!_visible.Remove(panelId)) return;
-            foreach (var item in _instances.Where(kv => kv.Key.Item1 == panelId))
-                (item.Value as IPanel)?.PanelClosing(item.Key.Item2, false);
         }
 
         public static T GetPanel<T>(RhinoDoc doc) where T : class =>
@@ -160,7 +152,6 @@ namespace Rhino.UI
     {
         protected OptionsDialogPage(string englishPageTitle) { EnglishPageTitle = englishPageTitle; }
         public string EnglishPageTitle { get; }
-        public virtual string LocalPageTitle => EnglishPageTitle;
         public virtual bool OnActivate(bool active) => true;
         public virtual bool OnApply() => true;
         public virtual void OnCancel() { }
@@ -206,7 +197,6 @@ namespace Rhino.Runtime
     public static class HostUtils
     {
         public static bool RunningOnOSX => false;
-        public static bool RunningOnWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
         public static bool RunningInMono => Type.GetType("Mono.Runtime") != null;
         public static string OperatingSystemProductName => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
         public static string OperatingSystemVersion => Environment.OSVersion.Version.ToString();
