@@ -19,7 +19,6 @@ namespace Eto.StandIn.WinForms
         public static Size ToEto(this sd.Size s) => new Size(s.Width, s.Height);
         public static sd.Point ToSD(this Point p) => new sd.Point(p.X, p.Y);
         public static Point ToEto(this sd.Point p) => new Point(p.X, p.Y);
-        public static swf.Padding ToSD(this Padding p) => new swf.Padding(p.Left, p.Top, p.Right, p.Bottom);
         public static sd.Font ToSD(this Font f) => f == null ? null : ((FontHandler)f.Handler).Native;
         public static sd.Image ToSD(this Image image, int size = -1)
         {
@@ -78,7 +77,6 @@ namespace Eto.StandIn.WinForms
         bool _visible = true;
         Font _font;
 
-        protected Size UserSize => _user_size;
 
         public virtual Color BackgroundColor { get => Control.BackColor.ToEto(); set => Control.BackColor = value.A == 0 && !(Control is swf.Panel) ? sd.SystemColors.Control : value.ToSD(); }
         public Size Size
