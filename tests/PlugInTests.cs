@@ -23,9 +23,15 @@ namespace TELSAZO.Palette.Tests
         public void Load_applies_defaults_records_the_version_and_opens_the_panel_on_idle() => Host.Run(() =>
         {
             Assert.False(File.Exists(Host.StaleToolbar));
-            Assert.Equal(Plugin.Version, Plugin.Settings.GetLastUsedPlugInVersion());
+            Assert.Equal(Plugin.AssemblyInformationalVersion, Plugin.Settings.GetLastUsedPlugInVersion());
             Assert.Contains("TemplateFolderPath", Plugin.Settings.Keys);
-            Assert.Equal(PlugInLoadTime.AtStartup, Plugin.LoadTime);
+            Assert.Equal(PlugInLoadTime.WhenNeeded, Plugin.LoadTime);
+
+            // A clean shutdown and the next load of the same version keep the toolbar file.
+            Host.Call(Plugin, "OnShutdown");
+            File.WriteAllText(Host.StaleToolbar, "toolbar");
+            Host.Call(Plugin, "OnLoad", new object[] { null });
+            Assert.True(File.Exists(Host.StaleToolbar));
 
             // The first idle after loading opens the panel (for the document active then).
             Host.OpenExample();
@@ -85,7 +91,7 @@ namespace TELSAZO.Palette.Tests
         public void Licensed_commands_answer_with_the_licence_message() => Host.Run(() =>
         {
             Host.OpenExample();
-            foreach (var name in new[] { "DLPEUpdateAsync", "DLPETemplate", "DLPELicenseManager", "DLPEApplyBushSettings" })
+            foreach (var name in new[] { "DLPEUpdateAsync", "DLPETemplate", "DLPEApplyBushSettings" })
             {
                 var history = Host.History();
                 Assert.False(RhinoApp.RunScript($"_-{name} _Enter", false));
@@ -131,7 +137,31 @@ namespace TELSAZO.Palette.Tests
             var history = Host.History();
             Assert.Equal(Result.Success, Host.Licensed("DLPEUpdateAsync", RunMode.Scripted, $"_Mode=Single _Override=Full _LayerIndexList {planting.Index} _Enter"));
             Assert.True(File.Exists(planting.GetUniqueLayerFilePath(page.GetInferredPdfExportFolder())));
+            Assert.False(File.Exists(doc.Layers.First(l => l.Name == "Floors").GetUniqueLayerFilePath(page.GetInferredPdfExportFolder())));
+            // The linework and the verbatim layer.
+            Assert.Equal(string.Format(Language.strings.ExportStatisticsMessage, 2, 0), StatusBar.MessagePane);
             Assert.Contains(string.Format(Language.strings.X_EnqueuedLocalGraphicJob, "A4 Planting"), history());
+        });
+
+        [Fact]
+        public void UpdateAsync_single_exports_page_hatches_and_each_hatch_layer_once_or_only_the_filtered_ones() => Host.Run(() =>
+        {
+            var doc = Host.OpenExample();
+            var page = Page(doc, "A3 Plan");
+            var folder = page.GetInferredPdfExportFolder();
+            string Pdf(string name) => doc.Layers.First(l => l.Name == name).GetUniqueLayerFilePath(folder);
+            Assert.Equal(Result.Success, Host.Licensed("DLPEUpdateAsync", RunMode.Scripted, "_Mode=Single _Override=PdfExportOnly _Enter"));
+            // The Annotation hatch lies on the page itself.
+            Assert.True(File.Exists(Pdf("Annotation")));
+            // The linework and the four hatch layers, each once.
+            Assert.Equal(string.Format(Language.strings.ExportStatisticsMessage, 5, 0), StatusBar.MessagePane);
+
+            Directory.Delete(folder, true);
+            Plugin.DocumentSettings.SetLayerNameFilterExpression("Paving");
+            Assert.Equal(Result.Success, Host.Licensed("DLPEUpdateAsync", RunMode.Scripted, "_Mode=Single _Override=PdfExportOnly _Enter"));
+            Assert.True(File.Exists(Pdf("Paving")));
+            Assert.False(File.Exists(Pdf("Floors")));
+            Assert.Equal(string.Format(Language.strings.ExportStatisticsMessage, 2, 0), StatusBar.MessagePane);
         });
 
         [Fact]
@@ -145,6 +175,8 @@ namespace TELSAZO.Palette.Tests
 
             Directory.CreateDirectory(doc.GetInferredWorkingFolder());
             File.WriteAllText(page.GetCompositionFilePath(), string.Empty);
+            // The template comes from the layout named by the id, not from the active one.
+            doc.Views.ActiveView = Page(doc, "A4 Planting");
             var history = Host.History();
             Assert.Equal(Result.Success, Host.Licensed("DLPETemplate", RunMode.Scripted, words));
             Assert.Contains(page.GetCompositionFilePath(), history());
@@ -172,6 +204,13 @@ namespace TELSAZO.Palette.Tests
             Assert.Single(history().Split('\n'), l => l.StartsWith("Error automating Photoshop"));
             Assert.Equal(ProcessingStatus.Flattening, page.GetProcessingStatus());
             Assert.DoesNotContain("A4 Planting.psd", history());
+
+            // A layout's status is its own whichever of its viewports is active.
+            page.SetActiveDetail("Plan");
+            page.SetProcessingStatus(ProcessingStatus.Compositing);
+            Assert.Equal(ProcessingStatus.Compositing, page.GetProcessingStatus());
+            page.SetPageAsActive();
+            Assert.Equal(ProcessingStatus.Compositing, page.GetProcessingStatus());
         });
 
         [Fact]
@@ -206,9 +245,15 @@ namespace TELSAZO.Palette.Tests
         {
             Host.OpenExample();
             Plugin.Settings.SetLayerNameFilterExpression("WALLS");
+            Plugin.Settings.SetResolutionMode(ResolutionMode.Custom);
+            Plugin.Settings.SetDefaultDPI(300);
+            Plugin.Settings.SetDefaultPhotoshopTemplatePath("/elsewhere/c.psdt");
             Assert.True(RhinoApp.RunScript("DLPEFactoryReset", false));
             Assert.False(Plugin.Settings.Keys.Contains(Data.SettingKeys.EULA_ACCEPTANCE_KEY));
             Assert.Equal(string.Empty, Plugin.Settings.GetLayerNameFilterExpression());
+            Assert.Equal(ResolutionMode.Auto, Plugin.Settings.GetResolutionMode());
+            Assert.Equal(150, Plugin.Settings.GetDefaultDPI());
+            Assert.Equal(Data.SettingDefaults.SETTINGS_DEFAULT_TEMPLATE_FILE_PATH_DEFAULT, Plugin.Settings.GetDefaultPhotoshopTemplatePath());
         });
 
         [Fact]
@@ -256,16 +301,19 @@ namespace TELSAZO.Palette.Tests
         {
             var doc = Host.OpenExample();
             doc.SetDefaultDPI(250);
+            doc.SetDefaultTemplateFile("/elsewhere/c.psdt");
             var page = Plugin.GetDocumentPropertiesPages(doc).Single();
             var control = page.PageControl;
             page.OnActivate(true);
             var dpi = Host.Field<Eto.Forms.NumericStepper>(control, "nsDefaultDPI");
             Assert.Equal(250, dpi.Value);
+            Assert.Equal("/elsewhere/c.psdt", Host.Field<Eto.Forms.FilePicker>(control, "fpDefaultTemplateFilePath").FilePath);
             dpi.Value = 400;
             Host.Field<Eto.Forms.EnumDropDown<WorkingFolderMode>>(control, "eddWorkingFolderMode").SelectedValue = WorkingFolderMode.Custom;
             Assert.True(page.OnApply());
             Assert.Equal(400, Plugin.DocumentSettings.GetDefaultDPI());
             Assert.Equal(WorkingFolderMode.Custom, Plugin.DocumentSettings.GetWorkingFolderMode());
+            Assert.Equal("/elsewhere/c.psdt", Plugin.DocumentSettings.GetDefaultTemplateFile());
         });
     }
 }

@@ -57,6 +57,13 @@ namespace TELSAZO.Palette.Tests
             ClickCell(layers, row, 3);
             Assert.Equal(LayerExportMode.Verbatim, paving.GetExportModeByLayoutId(page.MainViewport.Id));
 
+            // A click on one of several selected rows changes and redraws them all.
+            layers.SelectedRows = new[] { 0, row };
+            var before = new[] { 0, row }.Select(r => Native(layers).Rows[r].Cells[2].Value).ToArray();
+            ClickCell(layers, row, 2);
+            Assert.NotSame(before[0], Native(layers).Rows[0].Cells[2].Value);
+            Assert.NotSame(before[1], Native(layers).Rows[row].Cells[2].Value);
+
             // "Show all" lists every layer; the search box keeps those whose path matches.
             Host.Call(panel, "LbLayerFilter_Click", null, EventArgs.Empty);
             Assert.Equal(doc.Layers.Count(), layers.DataStore.Count());
@@ -109,6 +116,33 @@ namespace TELSAZO.Palette.Tests
         });
 
         [Fact]
+        public void Layout_settings_reset_restores_the_document_defaults_and_apply_keeps_a_custom_template() => Host.Run(() =>
+        {
+            var doc = Host.OpenExample();
+            var page = Page(doc, "A4 Planting");
+            page.SetResolutionMode(ResolutionMode.Custom);
+            page.SetDPI(300);
+            var dialog = new EtoLayoutSettings(page);
+            var reset = Host.Field<Button>(dialog, "btnReset");
+            Assert.True(reset.Enabled);
+            reset.PerformClick();
+            Assert.Equal((150, ResolutionMode.Auto), (page.GetDPI(), page.GetResolutionMode()));
+
+            var custom = Path.Combine(Path.GetDirectoryName(doc.Path), "Custom.psdt");
+            File.WriteAllText(custom, "");
+            Host.WhenShown(Language.strings.ChooseCustomTemplateFile, form =>
+            {
+                Host.Find<swf.ComboBox>(form, "").Text = custom;
+                Host.Click(form, "Open");
+            });
+            var templates = Host.Field<DropDown>(dialog, "ddTemplateFile");
+            templates.SelectedIndex = templates.DataStore.Count() - 1;
+            Assert.Equal(custom, templates.SelectedKey);
+            Host.Field<Button>(dialog, "btnApply").PerformClick();
+            Assert.Equal(custom, page.GetTemplatePath());
+        });
+
+        [Fact]
         public void About_box_gives_the_version_the_environment_and_the_licence_status() => Host.Run(() =>
         {
             var doc = Host.OpenExample();
@@ -116,6 +150,10 @@ namespace TELSAZO.Palette.Tests
             Assert.Equal(ValviNoPlugIn.Instance.AssemblyInformationalVersion, about.Version);
             Assert.Contains("1.0.0", about.Version);
             Assert.Contains(Rhino.Runtime.HostUtils.OperatingSystemProductName, about.ProgramDescription);
+            // The machine's free memory, with the Mono note on the next line.
+            var memory = System.Text.RegularExpressions.Regex.Match(about.ProgramDescription, Language.strings.AvailableMemory + @": ([\d.]+) GB\r?\n\S");
+            Assert.True(memory.Success);
+            Assert.InRange(double.Parse(memory.Groups[1].Value) * (1 << 30), new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory * 0.8, new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory * 1.2);
             Assert.Contains(Language.strings.RunningInMono, about.ProgramDescription);
             Assert.Equal(Language.strings.LicenseNotValid, about.License);
         });
@@ -124,6 +162,12 @@ namespace TELSAZO.Palette.Tests
         public void Licence_manager_masks_the_key_and_shows_the_servers_refusal() => Host.Run(() =>
         {
             var doc = Host.OpenExample();
+            // Without a licence the command opens the manager.
+            var title = "";
+            Host.WhenShown(Language.strings.Licensing, form => { title = form.Text; form.Close(); });
+            Assert.True(RhinoApp.RunScript("DLPELicenseManager", false));
+            Assert.Contains(Language.strings.Licensing, title);
+
             var manager = new EtoLicenseManager(doc);
             Assert.False(Host.Field<Button>(manager, "btnDeactivate").Visible);
             var key = Host.Field<MaskedTextBox>(manager, "mtbLicenseKey");

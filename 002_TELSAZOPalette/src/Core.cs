@@ -161,7 +161,7 @@ namespace TELSAZO.Palette
                 // Only when a previous version was recorded and differs from the current one; a
                 // first install keeps any toolbar file.
                 if (!string.IsNullOrEmpty(last_used_version)
-                    && string.Compare(Version, last_used_version, StringComparison.OrdinalIgnoreCase) != 0)
+                    && string.Compare(AssemblyInformationalVersion, last_used_version, StringComparison.OrdinalIgnoreCase) != 0)
                 {
                     // the plug-in version changed, remove the stale toolbar file.
                     var sb = new StringBuilder();
@@ -187,7 +187,7 @@ namespace TELSAZO.Palette
                 }
 
                 // Stored after the comparison so the next load compares against this version.
-                Settings.SetLastUsedPlugInVersion(Version);
+                Settings.SetLastUsedPlugInVersion(AssemblyInformationalVersion);
 
                 RhinoDoc.CloseDocument += RhinoDoc_CloseDocument;
                 RhinoDoc.EndOpenDocument += RhinoDoc_EndOpenDocument;

@@ -58,9 +58,12 @@ namespace Eto.StandIn.WinForms
 
         protected override Size Natural(Size available)
         {
+            // Measured from the text: Mono's button answers its current size, which would make a
+            // button keep any height a layout once gave it.
+            var text = swf.TextRenderer.MeasureText(Control.Text ?? string.Empty, Control.Font);
             var size = string.IsNullOrEmpty(Control.Text) && Control.Image != null
                 ? new Size(Control.Image.Width + 8, Control.Image.Height + 8)
-                : Control.GetPreferredSize(sd.Size.Empty).ToEto();
+                : new Size(text.Width + 16, text.Height + 10);
             return string.IsNullOrEmpty(Control.Text) ? size : Size.Max(size, MinimumSize);
         }
 

@@ -119,6 +119,16 @@ namespace Eto.StandIn.WinForms
             Control.ClearSelection();
             foreach (var row in selected.Where(r => r < _items.Count)) Control.Rows[row].Selected = true;
             _reloading = false;
+            Fit();
+        }
+
+        // Eto's rule: a column that sizes itself fits its content when the rows change (Mono's grid
+        // leaves it as narrow as it was while the rows were cleared).
+        void Fit()
+        {
+            foreach (swf.DataGridViewColumn column in Control.Columns)
+                if (column.AutoSizeMode == swf.DataGridViewAutoSizeColumnMode.AllCells)
+                    Control.AutoResizeColumn(column.Index, swf.DataGridViewAutoSizeColumnMode.AllCells);
         }
 
         public IEnumerable<object> DataStore
@@ -140,6 +150,7 @@ namespace Eto.StandIn.WinForms
             foreach (var row in rows.Where(r => r >= 0 && r < _items.Count))
                 for (int i = 0; i < Widget.Columns.Count; i++)
                     Control.Rows[row].Cells[i].Value = Column(i).Value(_items[row]);
+            Fit();
         }
         public GridCell GetCellAt(PointF location) => throw new NotSupportedException();
         public GridViewDragInfo GetDragInfo(DragEventArgs args) => throw new NotSupportedException();

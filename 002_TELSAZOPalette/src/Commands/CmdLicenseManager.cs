@@ -25,14 +25,6 @@ namespace TELSAZO.Palette.Commands
         {
             try
             {
-                // When no licence is valid this returns before the manager opens, so the branch of
-                // CommandLogic that skips the question is not reached through this method.
-                if (!LicenseSpringLicensing.IsValid)
-                {
-                    RhinoApp.WriteLine(strings.LicenseNotValid);
-                    return Result.Failure;
-                }
-
                 if (!EULAManagement.EnsureUserHasAcceptedEULA(this.PlugIn))
                 {
                     return Result.Failure;

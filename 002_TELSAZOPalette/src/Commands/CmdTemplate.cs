@@ -57,12 +57,14 @@ namespace TELSAZO.Palette.Commands
 
         /// <summary>
         /// In interactive mode the path comes from a save dialog. Otherwise the command reads the
-        /// path and a page view id from the command line. Both paths then require that the active
-        /// view is a layout with an existing composition file before the background task is queued.
+        /// path and a page view id from the command line. Both paths then require that the view
+        /// (the active one, or the one with that id) is a layout with an existing composition file
+        /// before the background task is queued.
         /// </summary>
         Result CommandLogic(RhinoDoc doc, RunMode mode)
         {
             string target_path = string.Empty;
+            Rhino.Display.RhinoView source_view = doc.Views.ActiveView;
 
             // new Uri throws if the stored path is not absolute, and RunCommand then reports that
             // as a failure.
@@ -137,6 +139,7 @@ namespace TELSAZO.Palette.Commands
                 }
 
                 var current_view = view as Rhino.Display.RhinoPageView;
+                source_view = current_view;
             }
 
             // Only the directory must exist, because the file itself is created by the queued
@@ -147,14 +150,14 @@ namespace TELSAZO.Palette.Commands
                 return Result.Failure;
             }
 
-            // The template is always built from the active view's main viewport, not from the view
-            // matched by the scripted id.
-            if (doc.Views.ActiveView.MainViewport.ViewportType != Rhino.Display.ViewportType.PageViewMainViewport)
+            // The template is built from the view matched by the scripted id, or else from the
+            // active view's main viewport.
+            if (source_view.MainViewport.ViewportType != Rhino.Display.ViewportType.PageViewMainViewport)
             {
                 return Result.Failure;
             }
 
-            var cv2 = (Rhino.Display.RhinoPageView)doc.Views.ActiveView.MainViewport.ParentView;
+            var cv2 = (Rhino.Display.RhinoPageView)source_view.MainViewport.ParentView;
 
             var composition_file_info = cv2.GetCompositionFileInfo();
             // Without an existing composition file there is nothing to make a template from, so

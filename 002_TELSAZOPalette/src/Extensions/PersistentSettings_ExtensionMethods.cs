@@ -370,7 +370,6 @@ namespace TELSAZO.Palette.Extensions
 
         /// <summary>
         /// Without force, only missing keys are filled in, which keeps any value the user has set.
-        /// The DPI, resolution mode and template file keys are not handled here.
         /// </summary>
         public static void ApplyDefaultSettings(this PersistentSettings settings, bool force)
         {
@@ -378,6 +377,9 @@ namespace TELSAZO.Palette.Extensions
             settings.SetWithDefault(SettingKeys.SETTINGS_WORKING_FOLDER_KEY, SettingDefaults.SETTINGS_WORKING_FOLDER_PATH_DEFAULT, force, false);
             settings.SetWithDefault(SettingKeys.SETTINGS_NETWORK_TIMEOUT_KEY, SettingDefaults.SETTINGS_NETWORK_TIMEOUT_DEFAULT, force, false);
             settings.SetWithDefault(SettingKeys.SETTINGS_LAYER_NAME_FILTER_EXPRESSION_KEY, SettingDefaults.SETTINGS_LAYER_NAME_FILTER_EXPRESSION_DEFAULT, force, false);
+            settings.SetWithDefault(SettingKeys.SETTINGS_DPI_KEY, SettingDefaults.SETTINGS_DPI_DEFAULT, force, false);
+            settings.SetWithDefault(SettingKeys.SETTINGS_RESOLUTION_MODE_KEY, SettingDefaults.SETTINGS_RESOLUTION_MODE_DEFAULT, force, false);
+            settings.SetWithDefault(SettingKeys.SETTINGS_DEFAULT_TEMPLATE_FILE_PATH_KEY, SettingDefaults.SETTINGS_DEFAULT_TEMPLATE_FILE_PATH_DEFAULT, force, false);
             // The bundled template is copied only when the template folder is still the default
             // one, so a custom folder never receives the copy.
             if (force || settings.GetDefaultTemplateDirectory() == SettingDefaults.SETTINGS_TEMPLATE_FOLDER_PATH_DEFAULT)

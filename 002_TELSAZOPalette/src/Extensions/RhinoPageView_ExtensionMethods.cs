@@ -94,7 +94,7 @@ namespace TELSAZO.Palette.Extensions
 
         /// <summary>
         /// Static, so it lasts as long as the plug-in and is shared by all open documents. It is
-        /// keyed by the page's active viewport id.
+        /// keyed by the page's main viewport id.
         /// </summary>
         static private Dictionary<Guid, ProcessingStatus> _processing_status = new Dictionary<Guid, ProcessingStatus>();
 
@@ -104,11 +104,11 @@ namespace TELSAZO.Palette.Extensions
         public static ProcessingStatus GetProcessingStatus(this RhinoPageView rpv)
         {
             ProcessingStatus status;
-            if (_processing_status.TryGetValue(rpv.ActiveViewportID, out status))
+            if (_processing_status.TryGetValue(rpv.MainViewport.Id, out status))
             {
                 return status;
             }
-            _processing_status.Add(rpv.ActiveViewportID, ProcessingStatus.Idle);
+            _processing_status.Add(rpv.MainViewport.Id, ProcessingStatus.Idle);
             return ProcessingStatus.Idle;
         }
 
@@ -118,13 +118,13 @@ namespace TELSAZO.Palette.Extensions
         /// </summary>
         public static void SetProcessingStatus(this RhinoPageView rpv, ProcessingStatus status)
         {
-            if (!_processing_status.ContainsKey(rpv.ActiveViewportID))
+            if (!_processing_status.ContainsKey(rpv.MainViewport.Id))
             {
-                _processing_status.Add(rpv.ActiveViewportID, status);
+                _processing_status.Add(rpv.MainViewport.Id, status);
             }
             else
             {
-                _processing_status[rpv.ActiveViewportID] = status;
+                _processing_status[rpv.MainViewport.Id] = status;
             }
 
 
@@ -236,9 +236,11 @@ namespace TELSAZO.Palette.Extensions
             Directory.CreateDirectory(rpv.GetInferredPdfExportFolder());
             instr_set.WriteToFile(Path.Combine(rpv.GetInferredPdfExportFolder(), Settings.Default.RhinoPhotoshopInstructionFileName));
 
-            // Get all layers to render with VPO Solid Hatch
-            Layer[] export_hatch_layers = doc.Layers.GetLayersForExportByLayoutIdByExportMode(LayerExportMode.Hatch, layout_id, false);
-            Layer[] export_verbatim_layers = doc.Layers.GetLayersForExportByLayoutIdByExportMode(LayerExportMode.Verbatim, layout_id, true);
+            // Get all layers to render with VPO Solid Hatch. An empty index list means all layers,
+            // otherwise only the listed layers are exported.
+            bool listed(Layer l) => layer_indices_filter == null || layer_indices_filter.Length == 0 || layer_indices_filter.Contains(l.Index);
+            Layer[] export_hatch_layers = doc.Layers.GetLayersForExportByLayoutIdByExportMode(LayerExportMode.Hatch, layout_id, false).Where(listed).ToArray();
+            Layer[] export_verbatim_layers = doc.Layers.GetLayersForExportByLayoutIdByExportMode(LayerExportMode.Verbatim, layout_id, true).Where(listed).ToArray();
 
             // The meter's maximum is the number of mapping rows. Each finished file moves it on by
             // one.
@@ -266,9 +268,10 @@ namespace TELSAZO.Palette.Extensions
             doc.Objects.Show(hidden_object_ids, true);
 
 
-            // Get fill layers.
-            List<Layer> unfiltered_ref_layout_layers = new List<Layer>(export_hatch_layers);
-            if (filter_pattern != null)
+            // Get fill layers: each once, only the matching ones when there is a filter expression.
+            bool no_filter = string.IsNullOrWhiteSpace(filter_pattern);
+            List<Layer> unfiltered_ref_layout_layers = new List<Layer>(no_filter ? export_hatch_layers : new Layer[0]);
+            if (!no_filter)
             {
                 foreach (Layer ref_layout_layer in export_hatch_layers)
                 {
@@ -397,15 +400,22 @@ namespace TELSAZO.Palette.Extensions
 
                 // Filename.
                 string pdf_filepath = Path.Combine(rpv.GetInferredPdfExportFolder(), export_layer.GetUniqueLayerFilePath(rpv.GetInferredPdfExportFolder()));
-                // A failure here is only written to the command line. It does not change the
-                // exported or failed counts.
+                // A failure is counted and an exception is also written to the command line.
                 try
                 {
-                    rpv.ExportPdf(pdf_filepath);
+                    if (rpv.ExportPdf(pdf_filepath))
+                    {
+                        exported++;
+                    }
+                    else
+                    {
+                        failed++;
+                    }
                 }
                 catch (Exception x)
                 {
                     RhinoApp.WriteLine(x.Message);
+                    failed++;
                 }
 
                 // Restored before the next layer so settings from one export do not carry into the
@@ -552,9 +562,8 @@ namespace TELSAZO.Palette.Extensions
                     // Write PDF.
                     string pdf_filepath = layer.GetUniqueLayerFilePath(rpv.GetInferredPdfExportFolder());
                     bool submitted_lines = false;
-                    // Only checks whether any detail's temporary layer received objects. Fills on
-                    // the page's own temporary layer are not counted here.
-                    foreach(Layer l in dv_temporary_hatch_lookup.Values)
+                    // Checks whether any detail's temporary layer or the page's own received objects.
+                    foreach(Layer l in dv_temporary_hatch_lookup.Values.Append(rpv.MainViewport.GetAssociatedTemporaryLayer(doc, plot_colour)))
                     {
                         var objects = doc.Objects.GetObjectList(new ObjectEnumeratorSettings() { LayerIndexFilter = l.Index });
                         foreach(RhinoObject obj in objects)
@@ -651,7 +660,7 @@ namespace TELSAZO.Palette.Extensions
                 // Layers that are neither filtered hatch layers nor verbatim layers get the same
                 // blank file. This happens only where a file already exists, and it reuses the
                 // blank produced above if there is one.
-                if (!layer.IsDeleted && !unfiltered_ref_layout_layers.Contains(layer) && !export_verbatim_layers.Contains(layer))
+                if (!layer.IsDeleted && listed(layer) && !unfiltered_ref_layout_layers.Contains(layer) && !export_verbatim_layers.Contains(layer))
                 {
                     // Filename.
                     string pdf_filepath = rpv.GetLayerFilePath(layer);

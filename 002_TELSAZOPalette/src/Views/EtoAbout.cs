@@ -63,14 +63,8 @@ namespace TELSAZO.Palette.Views
         /// </summary>
         string ReportEnvironment()
         {
-            Int64 _available_memory = 0;
-
-            // Sums the working sets of all processes, so the figure is memory in use rather than
-            // free memory; processes the user cannot read may throw here.
-            foreach (Process proc in Process.GetProcesses())
-            {
-                _available_memory += proc.WorkingSet64;
-            }
+            // The machine's free physical memory.
+            Int64 _available_memory = (Int64)new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory;
 
             string result;
 

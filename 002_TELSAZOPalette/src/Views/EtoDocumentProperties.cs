@@ -346,7 +346,7 @@ namespace TELSAZO.Palette.Views
 
         eddResolutionMode.SelectedValue = properties.GetResolutionMode();
 
-        fpDefaultTemplateFilePath.FilePath = properties.GetDefaultTemplateFolderPath();
+        fpDefaultTemplateFilePath.FilePath = properties.GetDefaultTemplateFile();
         fpWorkingFolder.FilePath = properties.GetWorkingFolder();
 
         tbLayerNameFilterExpression.Text = properties.GetLayerNameFilterExpression();

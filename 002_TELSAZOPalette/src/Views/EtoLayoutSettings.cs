@@ -152,10 +152,9 @@ namespace TELSAZO.Palette.Views
             eddResolutionMode.Enabled = !exists;
             nsDPI.Enabled = !exists;
             btnTemplate.Enabled = exists;
-            btnReset.Enabled = exists;
 
-            // The list is cleared and refilled in place because the dropdown's DataStore holds
-            // this same list instance.
+            // The list is cleared and refilled in place, then handed to the dropdown again,
+            // which reads a plain list only when it is assigned.
             gdiTemplateFileList.Clear();
 
             var templates = doc.GetActiveTemplateFileList(ValviNoPlugIn.Instance.Settings.GetNetworkTimeout()).ToList();
@@ -167,6 +166,8 @@ namespace TELSAZO.Palette.Views
             // The "<CHOOSE>" row always comes last. Picking it opens a file dialog instead of
             // selecting a template, and Apply skips it as a template path.
             gdiTemplateFileList.Add(new GenericDataItem(GenericDataItem.RowAction.Add, "<CHOOSE>", Language.strings.Custom + "...", true));
+            ddTemplateFile.DataStore = gdiTemplateFileList;
+            ddTemplateFile.SelectedKey = RhinoPageView.GetTemplatePath();
 
             nsDPI.Value = (double)RhinoPageView.GetDPI();
             eddProcessingMode.SelectedValue = RhinoPageView.GetProcessingMode();
@@ -402,6 +403,7 @@ namespace TELSAZO.Palette.Views
                             gdiTemplateFileList.Add(new GenericDataItem(GenericDataItem.RowAction.List, dlg.FileName, dlg.FileName, true));
                         }
 
+                        ddl.DataStore = gdiTemplateFileList;
                         ddl.SelectedKey = dlg.FileName;
 
                         AttachEvents();

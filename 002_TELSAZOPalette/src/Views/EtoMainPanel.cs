@@ -840,8 +840,8 @@ namespace TELSAZO.Palette.Views
 
             if (update_grid)
             {
-                // Only the clicked row is reloaded, even when several selected rows changed.
-                gvLayers.ReloadData(e.Row);
+                // The rows that changed are reloaded: every selected row, or only the clicked one.
+                gvLayers.ReloadData(item_is_selected ? gvLayers.SelectedRows : new[] { e.Row });
                 //Redraw the active view, so the graphics visibility updates
                 doc.Views.ActiveView.Redraw();
             }
