@@ -153,7 +153,8 @@ namespace TELSAZO.Palette.Tests
             // The machine's free memory, with the Mono note on the next line.
             var memory = System.Text.RegularExpressions.Regex.Match(about.ProgramDescription, Language.strings.AvailableMemory + @": ([\d.]+) GB\r?\n\S");
             Assert.True(memory.Success);
-            Assert.InRange(double.Parse(memory.Groups[1].Value) * (1 << 30), new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory * 0.8, new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory * 1.2);
+            var free = new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory;
+            Assert.InRange(double.Parse(memory.Groups[1].Value) * (1 << 30), free * 0.8, free * 1.2);
             Assert.Contains(Language.strings.RunningInMono, about.ProgramDescription);
             Assert.Equal(Language.strings.LicenseNotValid, about.License);
         });

@@ -112,11 +112,6 @@ namespace TELSAZO.Palette.Views
                 Padding = new Padding(20)
             };
 
-            // assign our dropdown list datasource and set initial value from the rpv
-            ddTemplateFile.DataStore = gdiTemplateFileList;
-            // The key is the full template path, so this selects a row only if the stored path
-            // matches a listed template exactly.
-            ddTemplateFile.SelectedKey = rpv.GetTemplatePath();
             eddProcessingMode.SelectedValue = rpv.GetProcessingMode();
 
             layout.BeginVertical();
@@ -167,6 +162,8 @@ namespace TELSAZO.Palette.Views
             // selecting a template, and Apply skips it as a template path.
             gdiTemplateFileList.Add(new GenericDataItem(GenericDataItem.RowAction.Add, "<CHOOSE>", Language.strings.Custom + "...", true));
             ddTemplateFile.DataStore = gdiTemplateFileList;
+            // The key is the full template path, so this selects a row only if the stored path
+            // matches a listed template exactly.
             ddTemplateFile.SelectedKey = RhinoPageView.GetTemplatePath();
 
             nsDPI.Value = (double)RhinoPageView.GetDPI();
