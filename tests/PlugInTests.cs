@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Rhino;
 using Rhino.Commands;
@@ -108,15 +109,25 @@ namespace TELSAZO.Palette.Tests
 
             var working = doc.GetInferredWorkingFolder();
             Assert.Equal(Path.Combine(Path.GetDirectoryName(doc.Path), "Example_valvino"), working);
+            var planting = doc.Layers.First(l => l.Name == "Planting");
             foreach (var layout in new[] { "A3 Plan", "A4 Planting" })
             {
                 var folder = Path.Combine(working, layout);
+                string Lines(string file) => File.ReadAllText(Path.Combine(folder, file)).Replace("\\(", "(").Replace("\\)", ")");
+                int Count(string file, string pattern) => Regex.Matches(Lines(file), pattern).Count;
                 var rows = JObject.Parse(File.ReadAllText(Path.Combine(folder, "instructions.json")))["MappingRows"];
                 Assert.Equal(2 + doc.Layers.Count(l => !l.IsDeleted), rows.Count());
-                Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, "linework.pdf")));
-                Assert.Contains("detail Plan", File.ReadAllText(Path.Combine(folder, "linework.pdf")).Replace("\\(", "("));
-                Assert.True(File.Exists(Path.Combine(folder, "detail-mask.pdf")));
+                Assert.StartsWith("%PDF", Lines("linework.pdf"));
+                // Both trees stand in every detail.
+                foreach (var detail in Page(doc, layout).GetDetailViews().Select(d => d.Viewport.Name))
+                {
+                    Assert.Equal(2, Count("linework.pdf", $@"InstanceReference on Landscape::Planting \(detail {detail}\)"));
+                    Assert.Equal(2, Count(planting.GetUniqueLayerFilePath(folder), $@"Hatch on [^(]*\(detail {detail}\)"));
+                }
+                Assert.Matches(@"Hatch on [^(]*\(page\)", Lines("detail-mask.pdf"));
             }
+            // The block itself is left as it was.
+            Assert.Equal(-5, doc.InstanceDefinitions.Find("Tree").Object(0).Geometry.GetBoundingBox(false).Min.X);
             // Only the Full layout is composited; the job ends in the library's error path.
             Assert.Single(history().Split('\n'), l => l.StartsWith(Language.strings.Enqueuing));
             Assert.True(Host.Pump(() => history().Contains(Language.strings.FinishedBackgroundProcessing)));

@@ -52,7 +52,7 @@ namespace Rhino.Display
         {
             if (ViewportType == ViewportType.PageViewMainViewport)
                 return obj.Attributes.Space == ActiveSpace.PageSpace && obj.Attributes.ViewportId == Id;
-            return obj.Attributes.Space != ActiveSpace.PageSpace && IsVisible(obj.Geometry.GetBoundingBox(false));
+            return obj.Attributes.Space != ActiveSpace.PageSpace && IsVisible(obj.DocumentGeometry.GetBoundingBox(false));
         }
 
         public bool SetTraceImage(string bitmapFileName, Plane plane, double width, double height, bool grayscale, bool filtered)

@@ -89,16 +89,31 @@ namespace Rhino.DocObjects
     {
         internal RhinoObject(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes)
         {
-            Document = doc; Geometry = geometry; Attributes = attributes ?? new ObjectAttributes();
+            Document = doc; DocumentGeometry = geometry; Attributes = attributes ?? new ObjectAttributes();
+        }
+
+        // As in Rhino, each lookup hands out its own reference to the document's object. A change to
+        // its Geometry goes to a copy that this reference keeps; the document's geometry stays as it is.
+        RhinoObject _document_object;
+        GeometryBase _geometry;
+        bool _deleted, _hidden, _locked;
+        RhinoObject DocumentObject => _document_object ?? this;
+        internal GeometryBase DocumentGeometry { get; }
+        internal RhinoObject Reference()
+        {
+            var reference = (RhinoObject)MemberwiseClone();
+            reference._document_object = DocumentObject;
+            reference._geometry = null;
+            return reference;
         }
 
         public Guid Id { get; internal set; } = Guid.NewGuid();
         public RhinoDoc Document { get; }
-        public GeometryBase Geometry { get; internal set; }
+        public GeometryBase Geometry => _geometry ?? (_geometry = DocumentGeometry.Duplicate());
         public ObjectAttributes Attributes { get; set; }
-        public bool IsDeleted { get; internal set; }
-        public bool IsHidden { get; internal set; }
-        public bool IsLocked { get; internal set; }
+        public bool IsDeleted { get => DocumentObject._deleted; internal set => DocumentObject._deleted = value; }
+        public bool IsHidden { get => DocumentObject._hidden; internal set => DocumentObject._hidden = value; }
+        public bool IsLocked { get => DocumentObject._locked; internal set => DocumentObject._locked = value; }
         /// <summary>Geometry that belongs to a block definition rather than to the document's objects.</summary>
         public bool IsInstanceDefinitionGeometry { get; internal set; }
         public bool Visible => !IsHidden && !IsDeleted && Document.Layers[Attributes.LayerIndex].IsVisible;
@@ -107,7 +122,7 @@ namespace Rhino.DocObjects
         {
             get
             {
-                switch (Geometry)
+                switch (DocumentGeometry)
                 {
                     case Hatch _: return ObjectType.Hatch;
                     case Curve _: return ObjectType.Curve;
@@ -133,7 +148,7 @@ namespace Rhino.DocObjects
         public override ObjectType ObjectType => ObjectType.InstanceReference;
         public new InstanceReferenceGeometry Geometry => (InstanceReferenceGeometry)base.Geometry;
         public InstanceDefinition InstanceDefinition => Document.InstanceDefinitions.FindId(Geometry.ParentIdefId);
-        public Transform InstanceXform => Geometry.Xform;
+        public Transform InstanceXform => ((InstanceReferenceGeometry)DocumentGeometry).Xform;
     }
 
     public class DetailViewObject : RhinoObject
@@ -161,8 +176,8 @@ namespace Rhino.DocObjects
         internal DateTime SourceArchiveTime;
 
         public int ObjectCount => Objects.Count;
-        public RhinoObject Object(int index) => Objects[index];
-        public RhinoObject[] GetObjects() => Objects.ToArray();
+        public RhinoObject Object(int index) => Objects[index].Reference();
+        public RhinoObject[] GetObjects() => Objects.Select(o => o.Reference()).ToArray();
 
         public InstanceDefinitionArchiveFileStatus ArchiveFileStatus
         {
@@ -180,8 +195,8 @@ namespace Rhino.DocObjects
         /// <summary>wheretoLook: 0 top-level references, 1 also references nested in other blocks, 2 only nested ones.</summary>
         public InstanceObject[] GetReferences(int wheretoLook)
         {
-            var top = Doc.Objects.All.OfType<InstanceObject>().Where(o => !o.IsDeleted && o.Geometry.ParentIdefId == Id);
-            var nested = Doc.InstanceDefinitions.Where(d => !d.IsDeleted).SelectMany(d => d.Objects).OfType<InstanceObject>().Where(o => o.Geometry.ParentIdefId == Id);
+            var top = Doc.Objects.All.OfType<InstanceObject>().Where(o => !o.IsDeleted && o.Geometry.ParentIdefId == Id).Select(o => (InstanceObject)o.Reference());
+            var nested = Doc.InstanceDefinitions.Where(d => !d.IsDeleted).SelectMany(d => d.Objects).OfType<InstanceObject>().Where(o => o.Geometry.ParentIdefId == Id).Select(o => (InstanceObject)o.Reference());
             switch (wheretoLook)
             {
                 case 0: return top.ToArray();

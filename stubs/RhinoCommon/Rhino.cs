@@ -163,7 +163,17 @@ namespace Rhino
         public BitmapTable Bitmaps { get; } = new BitmapTable();
         public int CurrentLayerIndex { get; set; }
 
-        public ObjectAttributes CreateDefaultAttributes() => new ObjectAttributes { LayerIndex = CurrentLayerIndex };
+        /// <summary>New objects go to the current layer, and onto the page of a layout whose page (not a detail) is active.</summary>
+        public ObjectAttributes CreateDefaultAttributes()
+        {
+            var attributes = new ObjectAttributes { LayerIndex = CurrentLayerIndex };
+            if (Views.ActiveView is Display.RhinoPageView page && page.ActiveDetail == null)
+            {
+                attributes.Space = ActiveSpace.PageSpace;
+                attributes.ViewportId = page.MainViewport.Id;
+            }
+            return attributes;
+        }
 
         static RhinoDoc Add(RhinoDoc doc)
         {

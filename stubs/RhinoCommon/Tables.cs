@@ -83,10 +83,10 @@ namespace Rhino.DocObjects.Tables
         public Guid AddHatch(Hatch hatch, ObjectAttributes attributes) =>
             Add(new HatchObject(Document, (Hatch)hatch.Duplicate(), attributes?.Duplicate())).Id;
 
-        public RhinoObject Find(Guid id) => All.FirstOrDefault(o => o.Id == id && !o.IsDeleted);
-        public RhinoObject[] FindByLayer(Layer layer) => All.Where(o => !o.IsDeleted && o.Attributes.LayerIndex == layer.Index).ToArray();
-        public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings) => All.Where(settings.Accepts).ToList();
-        public RhinoObject[] FindByFilter(ObjectEnumeratorSettings filter) => All.Where(filter.Accepts).ToArray();
+        public RhinoObject Find(Guid id) => All.FirstOrDefault(o => o.Id == id && !o.IsDeleted)?.Reference();
+        public RhinoObject[] FindByLayer(Layer layer) => All.Where(o => !o.IsDeleted && o.Attributes.LayerIndex == layer.Index).Select(o => o.Reference()).ToArray();
+        public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings) => All.Where(settings.Accepts).Select(o => o.Reference()).ToList();
+        public RhinoObject[] FindByFilter(ObjectEnumeratorSettings filter) => All.Where(filter.Accepts).Select(o => o.Reference()).ToArray();
 
         public bool Delete(RhinoObject obj, bool quiet)
         {
@@ -111,7 +111,7 @@ namespace Rhino.DocObjects.Tables
         public bool Unlock(RhinoObject obj, bool ignoreLayerMode) => SetState(obj, o => o.IsLocked = false);
         public bool Unlock(Guid objectId, bool ignoreLayerMode) => Unlock(Find(objectId), ignoreLayerMode);
 
-        public IEnumerator<RhinoObject> GetEnumerator() => All.Where(o => !o.IsDeleted).GetEnumerator();
+        public IEnumerator<RhinoObject> GetEnumerator() => All.Where(o => !o.IsDeleted).Select(o => o.Reference()).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 

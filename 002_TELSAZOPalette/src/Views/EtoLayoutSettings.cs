@@ -263,9 +263,9 @@ namespace TELSAZO.Palette.Views
 
                 if (dlg.ShowDialog(base.ParentWindow) == DialogResult.Ok)
                 {
-                    // The file name and viewport ID are quoted so that paths with spaces reach the
+                    // The file name and the layout's ID are quoted so that paths with spaces reach the
                     // command as single arguments.
-                    _ = RhinoApp.RunScript($"_-DLPETemplate \"{dlg.FileName}\"  \"{RhinoPageView.ActiveViewportID}\" _Enter", false);
+                    _ = RhinoApp.RunScript($"_-DLPETemplate \"{dlg.FileName}\"  \"{RhinoPageView.MainViewport.Id}\" _Enter", false);
                 }
             }
             catch (Exception ex)
