@@ -55,14 +55,15 @@ namespace TELSAZO.Palette.Tests
         public void ReportPhotoshopStatus_lists_the_installed_versions()
         {
             Assert.Equal(string.Empty, PhotoshopInterop.ReportPhotoshopStatus());
-            // Under Wow6432Node: a version in the 32-bit branch is looked up by ProgID in the ROT,
-            // and Mono has no ProgIDs (Type.GetTypeFromProgID throws NotImplementedException).
+            // Under Wow6432Node: a 32-bit install, listed but not looked up in the ROT, which takes
+            // the native installs by ProgID, and Mono has no ProgIDs (Type.GetTypeFromProgID
+            // throws NotImplementedException).
             const string key = @"Software\Wow6432Node\Adobe\Photoshop\140.0";
             using (var version = Registry.LocalMachine.CreateSubKey(key))
                 version.SetValue("ApplicationPath", @"C:\Program Files\Adobe\Photoshop\");
             try
             {
-                Assert.Equal("\nPhotoshop.Application.140 (64 bit)", PhotoshopInterop.ReportPhotoshopStatus());
+                Assert.Equal("\nPhotoshop.Application.140 (32 bit)", PhotoshopInterop.ReportPhotoshopStatus());
             }
             finally
             {

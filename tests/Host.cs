@@ -137,8 +137,15 @@ namespace TELSAZO.Palette.Tests
             var input = typeof(RhinoApp).Assembly.GetType("Rhino.Input.ScriptInput");
             var split = (System.Collections.Generic.List<string>)input.GetMethod("Split", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { words });
             input.GetMethod("Begin", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { split });
+            // The command is running while its logic runs, as Command.Run has it.
+            var running = typeof(Command).GetProperty("Running", BindingFlags.Static | BindingFlags.NonPublic);
+            running.SetValue(null, command);
             try { return (Result)Call(command, "CommandLogic", RhinoDoc.ActiveDoc, mode); }
-            finally { input.GetMethod("End", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null); }
+            finally
+            {
+                input.GetMethod("End", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+                running.SetValue(null, null);
+            }
         }
 
         /// <summary>What the command line shows from here on.</summary>

@@ -45,7 +45,10 @@ namespace TELSAZO.Palette.Tests
         {
             var doc = Host.OpenExample();
             doc.SetDefaultDPI(300);
+            // A chosen folder is used from then on, also after the document was set to Auto.
+            doc.SetWorkingFolder(null);
             doc.SetWorkingFolder("/tmp/valvino-work");
+            Assert.Equal("/tmp/valvino-work", doc.GetInferredWorkingFolder());
             Assert.True(doc.Save());
             var path = doc.Path;
             doc.Dispose();
@@ -152,6 +155,35 @@ namespace TELSAZO.Palette.Tests
             // The linework and the verbatim layer.
             Assert.Equal(string.Format(Language.strings.ExportStatisticsMessage, 2, 0), StatusBar.MessagePane);
             Assert.Contains(string.Format(Language.strings.X_EnqueuedLocalGraphicJob, "A4 Planting"), history());
+
+            // An export that throws leaves neither the export flag nor the Exporting status behind.
+            Directory.Delete(page.GetInferredPdfExportFolder(), true);
+            File.WriteAllText(page.GetInferredPdfExportFolder(), "in the way");
+            Assert.ThrowsAny<Exception>(() => Host.Licensed("DLPEUpdateAsync", RunMode.Scripted, "_Mode=Single _Override=PdfExportOnly _Enter"));
+            Assert.False(Plugin.ProcessingFileExports);
+            Assert.Equal(ProcessingStatus.Idle, page.GetProcessingStatus());
+        });
+
+        [Fact]
+        public void UpdateAsync_has_an_unsaved_document_saved_first() => Host.Run(() =>
+        {
+            Host.OpenExample();
+            var doc = RhinoDoc.Create(null);
+            // Until it is saved, the document has no working folder of its own.
+            Assert.Null(doc.GetInferredWorkingFolder());
+            var path = Path.Combine(Host.Settings, Guid.NewGuid().ToString("N") + ".3dm");
+            Host.WhenShown(Language.strings.SaveDocument, box =>
+            {
+                Host.WhenShown("Save", dialog =>
+                {
+                    Host.Find<System.Windows.Forms.ComboBox>(dialog, "").Text = path;
+                    Host.Click(dialog, "Save");
+                }, except: Language.strings.SaveDocument);
+                Host.Click(box, "Yes");
+            });
+            Assert.Equal(Result.Success, Host.Licensed("DLPEUpdateAsync", RunMode.Scripted, "_Mode=Batch _Enter"));
+            Assert.Equal(path, doc.Path);
+            Assert.True(Directory.Exists(doc.GetInferredWorkingFolder()));
         });
 
         [Fact]
@@ -161,7 +193,14 @@ namespace TELSAZO.Palette.Tests
             var page = Page(doc, "A3 Plan");
             var folder = page.GetInferredPdfExportFolder();
             string Pdf(string name) => doc.Layers.First(l => l.Name == name).GetUniqueLayerFilePath(folder);
+            var walls = doc.Objects.FindByLayer(doc.Layers.First(l => l.Name == "Walls"))[0];
+            var paving = doc.Objects.FindByLayer(doc.Layers.First(l => l.Name == "Paving"))[0];
+            doc.Objects.Hide(walls, true);
+            doc.Objects.Lock(paving, true);
             Assert.Equal(Result.Success, Host.Licensed("DLPEUpdateAsync", RunMode.Scripted, "_Mode=Single _Override=PdfExportOnly _Enter"));
+            // Hidden and locked objects are hidden and locked again, and only they are.
+            Assert.Equal(new[] { walls.Id }, doc.Objects.Where(o => o.IsHidden).Select(o => o.Id));
+            Assert.Equal(new[] { paving.Id }, doc.Objects.Where(o => o.IsLocked).Select(o => o.Id));
             // The Annotation hatch lies on the page itself.
             Assert.True(File.Exists(Pdf("Annotation")));
             // The linework and the four hatch layers, each once.
@@ -302,6 +341,8 @@ namespace TELSAZO.Palette.Tests
             Assert.Equal(200, dpi.Value);
             dpi.Value = 5000;
             Host.Field<Eto.Forms.TextBox>(control, "tbLayerNameFilterExpression").Text = "PLANTING";
+            // Leaving the page keeps the edits for OK.
+            page.OnActivate(false);
             Assert.True(page.OnApply());
             Assert.Equal(1200, Plugin.Settings.GetDefaultDPI());
             Assert.Equal("PLANTING", Plugin.Settings.GetLayerNameFilterExpression());
@@ -321,6 +362,7 @@ namespace TELSAZO.Palette.Tests
             Assert.Equal("/elsewhere/c.psdt", Host.Field<Eto.Forms.FilePicker>(control, "fpDefaultTemplateFilePath").FilePath);
             dpi.Value = 400;
             Host.Field<Eto.Forms.EnumDropDown<WorkingFolderMode>>(control, "eddWorkingFolderMode").SelectedValue = WorkingFolderMode.Custom;
+            page.OnActivate(false);
             Assert.True(page.OnApply());
             Assert.Equal(400, Plugin.DocumentSettings.GetDefaultDPI());
             Assert.Equal(WorkingFolderMode.Custom, Plugin.DocumentSettings.GetWorkingFolderMode());

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
 using Rhino;
 using TELSAZO.Palette.Extensions;
 using Xunit;
@@ -18,6 +19,31 @@ namespace TELSAZO.Palette.Tests
             Assert.Empty(doc.Layers.GetLayersByFilterExpression("Architecture::Walls"));
             Assert.Equal(new[] { "Paving", "Planting" }, doc.Layers.GetLayersByFilterExpression("P.*ing").Select(l => l.Name));
             Assert.Equal(doc.Layers.Count(), doc.Layers.GetLayersByFilterExpression("  ").Length);
+        });
+
+        [Fact]
+        public void A_twin_layer_is_made_beside_its_layer_and_found_again() => Host.Run(() =>
+        {
+            var doc = Host.OpenExample();
+            var walls = doc.Layers.First(l => l.Name == "Walls");
+            Assert.Null(walls.GetTwin(doc, false));
+            var twin = walls.GetTwin(doc, true);
+            Assert.Equal("Architecture::Walls_ILLUSTRATIVE", twin.FullPath);
+            Assert.Equal(twin.Index, walls.GetTwin(doc, false).Index);
+        });
+
+        [Fact]
+        public void Definitions_holding_an_object_include_those_that_nest_its_block() => Host.Run(() =>
+        {
+            var path = Host.OpenExample().Path;
+            var json = JObject.Parse(File.ReadAllText(path));
+            ((JArray)json["Blocks"]).Add(JObject.Parse("{ 'Name': 'Grove', 'Objects': [ { 'Type': 'Instance', 'Block': 'Tree', 'Layer': 'Landscape::Planting' } ] }"));
+            RhinoDoc.ActiveDoc.Dispose();
+            File.WriteAllText(path, json.ToString());
+            var doc = RhinoDoc.Open(path, out _);
+            var hatch = doc.InstanceDefinitions.Find("Tree").Object(0);
+            var holders = doc.InstanceDefinitions.FindInstanceDefinitionsContainingObject(hatch.Id).Select(d => d.Name);
+            Assert.Equal(new[] { "Tree", "Grove" }, holders.Distinct());
         });
 
         [Fact]

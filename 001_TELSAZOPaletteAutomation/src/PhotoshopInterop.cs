@@ -197,7 +197,14 @@ namespace TELSAZO.Palette.Automation
                 Logger.Log.Error(error_message);
                 return false;
             }
-            return ExportImage(ps, working_file_path, format);
+            try
+            {
+                return ExportImage(ps, working_file_path, format);
+            }
+            finally
+            {
+                Marshal.ReleaseComObject(ps);
+            }
         }
 
         /// <summary>
@@ -266,6 +273,7 @@ namespace TELSAZO.Palette.Automation
             {
                 stopwatch.Stop();
                 Console.WriteLine($"{Language.strings.Took}:{stopwatch.ElapsedMilliseconds / 1000} {Language.strings.Seconds}.");
+                Marshal.ReleaseComObject(ps);
             }
 
             message = $"{Language.strings.TemplateSaved}!";
@@ -284,34 +292,36 @@ namespace TELSAZO.Palette.Automation
             var product_IDs_32 = new List<string>();
             var product_IDs_64 = new List<string>();
 
-            RegistryKey local_machine = Registry.LocalMachine.OpenSubKey("Software");
+            using RegistryKey local_machine = Registry.LocalMachine.OpenSubKey("Software");
             if (local_machine == null)
             {
                 return TELSAZO.Palette.Automation.Language.strings.RegistryKeyNotFound;
             }
 
-            var versions32 = Probe(local_machine.OpenSubKey("Adobe"), "32");
-            if (versions32.Count > 0)
+            // The native branch holds the installs of the operating system's own bitness.
+            var native_product_IDs = Environment.Is64BitOperatingSystem ? product_IDs_64 : product_IDs_32;
+            var native_versions = Probe(local_machine.OpenSubKey("Adobe"), Environment.Is64BitOperatingSystem ? "64" : "32");
+            if (native_versions.Count > 0)
             {
-                foreach (var installed in versions32)
+                foreach (var installed in native_versions)
                 {
                     // The product ID uses the major part of the registry subkey name, so "22.0"
                     // gives "Photoshop.Application.22".
-                    product_IDs_32.Add("Photoshop.Application." + installed.Version.Substring(0, installed.Version.IndexOf('.')));
+                    native_product_IDs.Add("Photoshop.Application." + installed.Version.Substring(0, installed.Version.IndexOf('.')));
                 }
             }
 
             if (Environment.Is64BitOperatingSystem)
             {
-                // The Wow6432Node branch is read only on a 64-bit operating system, because that
-                // node is absent on 32-bit systems.
-                var wow6432Node = local_machine.OpenSubKey("Wow6432Node");
+                // The Wow6432Node branch, which holds the 32-bit installs, is read only on a
+                // 64-bit operating system, because that node is absent on 32-bit systems.
+                using var wow6432Node = local_machine.OpenSubKey("Wow6432Node");
                 if (wow6432Node != null)
                 {
-                    var versions64 = Probe(wow6432Node.OpenSubKey("Adobe"), "64");
-                    foreach (var installed in versions64)
+                    var versions32 = Probe(wow6432Node.OpenSubKey("Adobe"), "32");
+                    foreach (var installed in versions32)
                     {
-                        product_IDs_64.Add("Photoshop.Application." + installed.Version.Substring(0, installed.Version.IndexOf('.')));
+                        product_IDs_32.Add("Photoshop.Application." + installed.Version.Substring(0, installed.Version.IndexOf('.')));
                     }
                 }
             }
@@ -325,8 +335,8 @@ namespace TELSAZO.Palette.Automation
                 status += $"\n{product_id} (64 bit)";
             }
 
-            // Running instances are looked up only by the IDs gathered in the first list.
-            foreach (dynamic instance in ROTUtilities.GetRunningInstances(product_IDs_32.ToArray()))
+            // Running instances are looked up by the IDs of the native installs.
+            foreach (dynamic instance in ROTUtilities.GetRunningInstances(native_product_IDs.ToArray()))
             {  
                status += string.Format(Language.strings.RunningPhotoshopVersion, instance.Version);
             }
@@ -341,9 +351,11 @@ namespace TELSAZO.Palette.Automation
         private static List<InstalledPhotoshopVersion> Probe(RegistryKey key, string bit)
         {
             var ret = new List<InstalledPhotoshopVersion>();
+            // The opened keys, the given one among them, are released when the probe returns.
+            using var adobe = key;
             if (key != null)
             {
-                var photoshop = key.OpenSubKey("Photoshop");
+                using var photoshop = key.OpenSubKey("Photoshop");
                 if (photoshop != null)
                 {
                     var versions = photoshop.GetSubKeyNames();
@@ -351,7 +363,7 @@ namespace TELSAZO.Palette.Automation
                     {
                         // Every subkey name under Photoshop is treated as a version.
                         // ApplicationPath is null when that value is absent.
-                        var adobe_key = photoshop.OpenSubKey(version);
+                        using var adobe_key = photoshop.OpenSubKey(version);
                         ret.Add(new InstalledPhotoshopVersion() {
                             Version = version, ApplicationPath = (string)adobe_key.GetValue("ApplicationPath"), Bit = bit
                         });

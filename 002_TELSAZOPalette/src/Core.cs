@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using TELSAZO.Palette.Automation;
@@ -87,13 +88,12 @@ namespace TELSAZO.Palette
         }
 
         /// <summary>
-        /// Filled on the UI thread and drained by the worker thread, and the shown code takes no
-        /// lock around it.
+        /// Filled on the UI thread and drained by the worker thread, each under a lock on the queue.
         /// </summary>
         Queue<QueueJob> _background_job_queue = new Queue<QueueJob>();
         /// <summary>
         /// Viewports whose background images must be reloaded; the worker fills it and the Idle
-        /// handler drains it on the UI thread.
+        /// handler drains it on the UI thread, each under a lock on the queue.
         /// </summary>
         Queue<Guid> _background_refresh_queue = new Queue<Guid>();
 
@@ -314,12 +314,19 @@ namespace TELSAZO.Palette
 
         /// <summary>
         /// Unhooks handlers after each run so the next start attaches them exactly once and no
-        /// handler fires twice.
+        /// handler fires twice. A run that ended in an error reports it, and jobs still queued,
+        /// left by that error or added after the worker found the queue empty, start a new run.
         /// </summary>
         private void PlugInBackgroundWorker_RunWorkerCompleted
             (object sender,
             RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                Logger.LogError(e.Error);
+                RhinoApp.WriteLine(e.Error.Message);
+            }
+
             RhinoApp.WriteLine(TELSAZO.Palette.Language.strings.FinishedBackgroundProcessing);
 
             PlugInBackgroundWorker.DoWork -= PlugInBackgroundWorker_DoWork;
@@ -327,6 +334,18 @@ namespace TELSAZO.Palette
             PlugInBackgroundWorker.RunWorkerCompleted -= PlugInBackgroundWorker_RunWorkerCompleted;
 
             PlugInBackgroundWorker.Dispose();
+
+            lock (_background_job_queue)
+            {
+                if (_background_job_queue.Count > 0)
+                {
+                    PlugInBackgroundWorker.DoWork += PlugInBackgroundWorker_DoWork;
+                    PlugInBackgroundWorker.ProgressChanged += PlugInBackgroundWorker_ProgressChanged;
+                    PlugInBackgroundWorker.RunWorkerCompleted += PlugInBackgroundWorker_RunWorkerCompleted;
+
+                    PlugInBackgroundWorker.RunWorkerAsync();
+                }
+            }
         }
 
         /// <summary>
@@ -341,7 +360,8 @@ namespace TELSAZO.Palette
 
             while (_background_job_queue.Count > 0)
             {
-                var job = _background_job_queue.Dequeue();
+                QueueJob job;
+                lock (_background_job_queue) job = _background_job_queue.Dequeue();
 
                 PlugInBackgroundWorker.ReportProgress(0, new ProgressState { Job = job, ProcessingStatus = ProcessingStatus.Flattening });
 
@@ -351,9 +371,12 @@ namespace TELSAZO.Palette
 
                     // Each viewport is queued for refresh only once however many of its jobs
                     // finished.
-                    if (!_background_refresh_queue.Contains(job.ViewportId.Value))
+                    lock (_background_refresh_queue)
                     {
-                        _background_refresh_queue.Enqueue(job.ViewportId.Value);
+                        if (!_background_refresh_queue.Contains(job.ViewportId.Value))
+                        {
+                            _background_refresh_queue.Enqueue(job.ViewportId.Value);
+                        }
                     }
                 }
                 else
@@ -369,14 +392,13 @@ namespace TELSAZO.Palette
         /// </summary>
         void RhinoApp_Idle(object sender, EventArgs e)
         {
-            var doc = RhinoDoc.ActiveDoc;
-
             while (_background_refresh_queue.Count > 0)
             {
-                var viewport_id = _background_refresh_queue.Dequeue();
-                // Jobs are refreshed against the active document, which may not be the one that
-                // queued them.
-                var view = doc.Views.Find(viewport_id);
+                Guid viewport_id;
+                lock (_background_refresh_queue) viewport_id = _background_refresh_queue.Dequeue();
+                // The layout is looked up in every open document, as the one that queued the job
+                // need not be the active one.
+                var view = RhinoDoc.OpenDocuments().Select(d => d.Views.Find(viewport_id)).FirstOrDefault(v => v != null);
 
                 if (view == null)
                 {
@@ -403,7 +425,7 @@ namespace TELSAZO.Palette
                 pv.RefreshBackgroundImage();
                 pv.SetProcessingStatus(ProcessingStatus.Complete);
 
-                var ep = Panels.GetPanel<EtoMainPanel>(doc);
+                var ep = Panels.GetPanel<EtoMainPanel>(pv.Document);
 
                 if (ep != null)
                 {
@@ -471,9 +493,12 @@ namespace TELSAZO.Palette
                 case QueueMode.Local:
                     {
                         // Duplicate jobs are skipped, using QueueJob's own equality.
-                        if (!_background_job_queue.Contains(job))
+                        lock (_background_job_queue)
                         {
-                            _background_job_queue.Enqueue(job);
+                            if (!_background_job_queue.Contains(job))
+                            {
+                                _background_job_queue.Enqueue(job);
+                            }
                         }
 
                         RhinoApp.WriteLine(string.Format("{0}: {1} > {2}:{3} {4}:{5} ", TELSAZO.Palette.Language.strings.Enqueuing, job.WorkingFilePath, TELSAZO.Palette.Language.strings.Count, _background_job_queue.Count, TELSAZO.Palette.Language.strings.Busy, PlugInBackgroundWorker.IsBusy));

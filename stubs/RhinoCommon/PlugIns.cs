@@ -110,11 +110,23 @@ namespace Rhino.Commands
 
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 
+        /// <summary>The command that is running now, if any.</summary>
+        internal static Command Running { get; private set; }
+
         internal Result Run(RhinoDoc doc, RunMode mode)
         {
-            var result = RunCommand(doc, mode);
-            if (result == Result.Cancel) RhinoApp.WriteLine("Command canceled");
-            return result;
+            var outer = Running;
+            Running = this;
+            try
+            {
+                var result = RunCommand(doc, mode);
+                if (result == Result.Cancel) RhinoApp.WriteLine("Command canceled");
+                return result;
+            }
+            finally
+            {
+                Running = outer;
+            }
         }
     }
 }

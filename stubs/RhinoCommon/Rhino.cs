@@ -65,12 +65,19 @@ namespace Rhino
 
         /// <summary>
         /// Runs a macro as typed on the command line: "_-Name Opt=Value Literal _Enter". A leading
-        /// '-' runs the command scripted; the rest of the words answer its prompts.
+        /// '-' runs the command scripted; the rest of the words answer its prompts. From inside a
+        /// running command only a command styled ScriptRunner may run one.
         /// </summary>
         public static bool RunScript(string script, bool echo)
         {
             var words = Input.ScriptInput.Split(script);
             if (words.Count == 0) return false;
+            var running = Command.Running;
+            if (running != null && !running.GetType().GetCustomAttributes(typeof(CommandStyleAttribute), false).Cast<CommandStyleAttribute>().Any(a => a.Styles.HasFlag(Style.ScriptRunner)))
+            {
+                WriteLine($"Unable to run \"{script.Trim()}\": {running.EnglishName} is not a script runner command.");
+                return false;
+            }
             var name = words[0].TrimStart('~', '_', '!', ' ');
             var mode = name.StartsWith("-") ? RunMode.Scripted : RunMode.Interactive;
             name = name.TrimStart('-', '_');
@@ -81,7 +88,7 @@ namespace Rhino
                 var doc = RhinoDoc.ActiveDoc;
                 switch (name.ToLowerInvariant())
                 {
-                    case "save": return doc?.Path != null && doc.Save();
+                    case "save": return doc != null && (doc.Path != null ? doc.Save() : SaveAs(doc));
                     case "refreshalltextures": return true;
                 }
                 var command = PlugIn.LoadedPlugIns.SelectMany(p => p.GetCommands())
@@ -98,6 +105,13 @@ namespace Rhino
             {
                 Input.ScriptInput.End();
             }
+        }
+
+        /// <summary>_Save of a document that has no file yet asks for one, as Save As does.</summary>
+        static bool SaveAs(RhinoDoc doc)
+        {
+            var dialog = new Eto.Forms.SaveFileDialog { Filters = { new Eto.Forms.FileFilter("Rhino 3D Models", ".3dm") } };
+            return dialog.ShowDialog(UI.RhinoEtoApp.MainWindow) == Eto.Forms.DialogResult.Ok && doc.SaveAs(dialog.FileName);
         }
     }
 

@@ -138,7 +138,8 @@ namespace TELSAZO.Palette.Automation.Language
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Running Photoshop Version.
+        ///   Looks up a localized string similar to 
+        ///Running Photoshop Version: {0}.
         /// </summary>
         internal static string RunningPhotoshopVersion {
             get {

@@ -88,7 +88,7 @@ namespace TELSAZO.Palette.Commands
 
                     // The layout check runs only after the user has chosen a file, so a wrong view
                     // is reported after the save dialog has closed.
-                    if (doc.Views.ActiveView.ActiveViewport.ViewportType != Rhino.Display.ViewportType.PageViewMainViewport)
+                    if (doc.Views.ActiveView.MainViewport.ViewportType != Rhino.Display.ViewportType.PageViewMainViewport)
                     {
                         RhinoApp.WriteLine(strings.Warning_CurrentViewMustBeALayout ?? "");
 

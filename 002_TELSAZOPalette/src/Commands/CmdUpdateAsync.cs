@@ -25,8 +25,9 @@ namespace TELSAZO.Palette.Commands
 	/// <summary>
 	/// Rhino command that exports graphic-layer PDFs and queues compositing jobs, either for the
 	/// active layout page or for every page. Licence and terms checks run before any document state
-	/// is touched.
+	/// is touched. It runs the nested _Save script, so it is a script runner.
 	/// </summary>
+	[CommandStyle(Style.ScriptRunner)]
 	public class CmdUpdateAsync : Command
 	{
 		/// <summary>
@@ -267,14 +268,19 @@ namespace TELSAZO.Palette.Commands
 					case ProcessingMode.Full:
 					case ProcessingMode.PdfExportOnly:
 						activeLayoutView.SetProcessingStatus(ProcessingStatus.Exporting);
-						// The flag is cleared only if the export returns. An exception leaves it
-						// set and leaves the status at Exporting.
+						// The flag and the status are cleared whether the export returns or throws.
 						ValviNoPlugIn.Instance.ProcessingFileExports = true;
-						// An empty index list is passed as is. Its meaning is decided by the
-						// export method.
-						activeLayoutView.ExportGraphicLayerPdfFiles(doc.GetInferredWorkingFolder(), doc.GetLayerNameFilterExpression(), tempGraphicLayerIndexList, System.Drawing.Color.Black);
-						ValviNoPlugIn.Instance.ProcessingFileExports = false;
-						activeLayoutView.SetProcessingStatus(ProcessingStatus.Idle);
+						try
+						{
+							// An empty index list is passed as is. Its meaning is decided by the
+							// export method.
+							activeLayoutView.ExportGraphicLayerPdfFiles(doc.GetInferredWorkingFolder(), doc.GetLayerNameFilterExpression(), tempGraphicLayerIndexList, System.Drawing.Color.Black);
+						}
+						finally
+						{
+							ValviNoPlugIn.Instance.ProcessingFileExports = false;
+							activeLayoutView.SetProcessingStatus(ProcessingStatus.Idle);
+						}
 						break;
 					default:
 						break;
@@ -333,8 +339,14 @@ namespace TELSAZO.Palette.Commands
 						case ProcessingMode.Full:
 						case ProcessingMode.PdfExportOnly:
 							ValviNoPlugIn.Instance.ProcessingFileExports = true;
-							pageView.ExportGraphicLayerPdfFiles(doc.GetInferredWorkingFolder(), doc.GetLayerNameFilterExpression(), tempGraphicLayerIndexList, System.Drawing.Color.Black);
-							ValviNoPlugIn.Instance.ProcessingFileExports = false;
+							try
+							{
+								pageView.ExportGraphicLayerPdfFiles(doc.GetInferredWorkingFolder(), doc.GetLayerNameFilterExpression(), tempGraphicLayerIndexList, System.Drawing.Color.Black);
+							}
+							finally
+							{
+								ValviNoPlugIn.Instance.ProcessingFileExports = false;
+							}
 							RhinoApp.WriteLine($"{string.Format(strings.X_ExportedPdfs, pageView.PageName)}");
 							break;
 						default:

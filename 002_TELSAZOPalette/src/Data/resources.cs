@@ -184,15 +184,13 @@ namespace TELSAZO.Palette.Data
 
         /// <summary>
         /// If the resource name does not match, the stream is null and the call fails instead of
-        /// returning an empty image.
+        /// returning an empty image. The stream stays open, as the image needs it for its lifetime.
         /// </summary>
         internal static System.Drawing.Image LoadAssemblyResourceImage(string resource_name)
         {
             var path = $"{EMBEDDED_RESOURCE_BASE_PATH}.{resource_name}";
-            using (System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(path))
-            {
-                return System.Drawing.Image.FromStream(stream);
-            }
+            System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(path);
+            return System.Drawing.Image.FromStream(stream);
         }
 
 

@@ -81,9 +81,8 @@ namespace TELSAZO.Palette.Extensions
                 dict.SetEnumValue<ResolutionMode>(SettingKeys.SETTINGS_RESOLUTION_MODE_KEY, ValviNoPlugIn.Instance.Settings.GetResolutionMode());
             }
 
-            // This check runs against the plug-in's DocumentSettings, not against dict, so it only
-            // repairs dict when the two are the same object.
-            var settings = ValviNoPlugIn.Instance.DocumentSettings;
+            // The stored value is checked, and repaired, in dict itself.
+            var settings = dict;
 
             try
             {

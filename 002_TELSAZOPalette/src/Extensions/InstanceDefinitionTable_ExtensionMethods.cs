@@ -43,9 +43,14 @@ namespace TELSAZO.Palette.Extensions
                         if (obj is InstanceObject)
                         {
                             // Nested instances are searched recursively; when the object is found
-                            // inside a nested definition, that nested definition is added, not the
-                            // outer one.
+                            // inside a nested definition, that nested definition is added, and
+                            // the outer one after it.
+                            var found_before = found_idefs.Count;
                             table.FindInstanceDefinitionsContainingObject((obj as InstanceObject).InstanceDefinition, ref found_idefs, object_id);
+                            if (found_idefs.Count > found_before)
+                            {
+                                found_idefs.Add(idef);
+                            }
                         }
                         else
                         {

@@ -91,11 +91,11 @@ namespace TELSAZO.Palette.Extensions {
       // note that the instance definition layers will still have export_mode and id_export_mode
       //   these properties are accessed from the document's layer table, not the instance definition
       if (include_instance_definition_layers) {
-        // For each collected layer the whole object table is scanned again, so the same layers can
-        // be added many times; duplicates are not removed.
+        // For each collected layer, the block definition objects on it add the layers of the
+        // block references that show them, each layer once.
         foreach (var layer in layers.ToArray()) {
           foreach (var rhObj in table.Document.Objects.FindByFilter(new ObjectEnumeratorSettings { HiddenObjects = true, LockedObjects = true, DeletedObjects = false })) {
-            if (!rhObj.IsInstanceDefinitionGeometry)
+            if (!rhObj.IsInstanceDefinitionGeometry || rhObj.Attributes.LayerIndex != layer.Index)
               continue;
             var parent_defs = table.Document.InstanceDefinitions.FindInstanceDefinitionsContainingObject(rhObj.Id);
             if (parent_defs.Length == 0)
@@ -106,7 +106,8 @@ namespace TELSAZO.Palette.Extensions {
               // the document's own entries.
               var instances = parent_def.GetReferences(0);
               foreach (var instance in instances)
-                layers.Add(table.Document.Layers[instance.Attributes.LayerIndex]);
+                if (!layers.Any(l => l.Index == instance.Attributes.LayerIndex))
+                  layers.Add(table.Document.Layers[instance.Attributes.LayerIndex]);
             }
           }
         }
@@ -169,15 +170,15 @@ namespace TELSAZO.Palette.Extensions {
     }
 
     /// <summary>
-    /// Sorts by short Name only, so layers with the same name under different parents keep no
-    /// defined order between them; Array.Sort is not stable.
+    /// Sorts by short Name; layers with the same name under different parents are ordered by
+    /// their full paths.
     /// </summary>
     private static void SortByName(ref Layer[] layers) {
       Array.Sort(layers, (Layer o1, Layer o2) => {
         var result = o1.Name.CompareTo(o2.Name);
         if (result != 0)
           return result;
-        return o1.Name.CompareTo(o2.Name);
+        return o1.FullPath.CompareTo(o2.FullPath);
       });
     }
 

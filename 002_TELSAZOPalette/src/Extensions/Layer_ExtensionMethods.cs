@@ -23,9 +23,9 @@ namespace TELSAZO.Palette.Extensions
 
             if (index == -1)
             {
-                // With create set, the new layer is not added to the document, and its Name holds
-                // the whole full path.
-                return create ? new Layer() { Name = full_path } : null;
+                // With create set, the twin is added to the document beside the layer, under the
+                // same parent, so it is found by its full path from then on.
+                return create ? doc.Layers.FindIndex(doc.Layers.Add(new Layer() { Name = layer.Name + SettingDefaults.SEPARATOR + SettingDefaults.HATCH_LAYER_TWIN_SUFFIX, ParentLayerId = layer.ParentLayerId })) : null;
             }
             else
             {

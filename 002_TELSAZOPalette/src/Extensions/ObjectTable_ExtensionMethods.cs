@@ -15,13 +15,9 @@ namespace TELSAZO.Palette.Extensions {
         table.Hide(obj, ignoreLayerMode);
     }
 
-    /// <summary>
-    /// The layer-mode flag passed to the per-object call is always true here, whatever
-    /// ignoreLayerMode holds.
-    /// </summary>
     public static void Hide(this ObjectTable table, Guid[] ids, bool ignoreLayerMode) {
       foreach (var id in ids)
-        table.Hide(id, true);
+        table.Hide(id, ignoreLayerMode);
     }
 
     public static void Show(this ObjectTable table, RhinoObject[] objs, bool ignoreLayerMode) {

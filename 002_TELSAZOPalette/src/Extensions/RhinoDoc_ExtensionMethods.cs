@@ -28,7 +28,8 @@ namespace TELSAZO.Palette.Extensions
         {
             Rhino.Collections.ArchivableDictionary dict = ValviNoPlugIn.Instance.DocumentSettings;
             // A null folder switches the document to Auto mode, which GetInferredWorkingFolder
-            // uses to build the folder from the document path.
+            // uses to build the folder from the document path; a chosen folder switches it to
+            // Custom, so that folder is used.
             if (null == folder_path)
             {
                 dict.SetWorkingFolderMode(WorkingFolderMode.Auto);
@@ -36,6 +37,7 @@ namespace TELSAZO.Palette.Extensions
             }
             else
             {
+                dict.SetWorkingFolderMode(WorkingFolderMode.Custom);
                 dict.SetWorkingFolder(folder_path);
             }
         }
@@ -94,9 +96,8 @@ namespace TELSAZO.Palette.Extensions
                 }
                 if (null == doc.Path)
                 {
-                    // For an unsaved document this returns a localised message instead of a path.
-                    // GetInferredWorkingFolderInfo then builds a DirectoryInfo from that text.
-                    return Language.strings.DocumentMustBeSaved;
+                    // An unsaved document has no path to build the folder from.
+                    return null;
                 }
                 else
                 {

@@ -174,9 +174,9 @@ namespace TELSAZO.Palette.Extensions
             
 
             // Make sure we're in layout view.
-            doc.Views.RedrawEnabled = false;
+            doc.Views.RedrawEnabled = true;
             // The page is made active and zoomed to extents, with one redraw so the layout state
-            // is current. Redraw is then switched off again for the rest of the run.
+            // is current. Redraw is then switched off for the rest of the run.
             doc.Views.ActiveView = rpv;
             rpv.MainViewport.ZoomExtents();
             doc.Views.Redraw();
@@ -251,15 +251,17 @@ namespace TELSAZO.Palette.Extensions
             // Get all objects in the document to turn on and off to clear clipping regions.
             Guid[] locked_object_ids = doc.Objects.GetObjectIdList(new ObjectEnumeratorSettings()
             {
+                NormalObjects = false,
                 LockedObjects = true
             });
 
             // Locked objects are unlocked so the hide and show calls below can act on every
-            // object.
+            // object. They are locked again at the end.
             doc.Objects.Unlock(locked_object_ids, true);
 
             Guid[] hidden_object_ids = doc.Objects.GetObjectIdList(new ObjectEnumeratorSettings()
             {
+                NormalObjects = false,
                 HiddenObjects = true
             });
 
@@ -290,8 +292,10 @@ namespace TELSAZO.Palette.Extensions
             try
             {
                 // A failed linework export is counted, and the meter still moves on by one.
-                rpv.ExportPdf(Path.Combine(rpv.GetInferredPdfExportFolder(), Settings.Default.ExportLineworkPdf));
-                exported++;
+                if (rpv.ExportPdf(Path.Combine(rpv.GetInferredPdfExportFolder(), Settings.Default.ExportLineworkPdf)))
+                    exported++;
+                else
+                    failed++;
             }
             catch
             {
@@ -707,11 +711,12 @@ namespace TELSAZO.Palette.Extensions
                 doc.Layers.Purge(dv.Viewport.GetAssociatedTemporaryLayer(doc, plot_colour).Index, true);
             }
 
-            // Objects that were hidden at the start are hidden again.
-            doc.Objects.Hide(hidden_object_ids, true);
-            
             doc.Views.ActiveView = rpv;
             doc.Objects.Show(object_ids, true);
+
+            // Objects that were hidden or locked at the start are hidden or locked again.
+            doc.Objects.Hide(hidden_object_ids, true);
+            doc.Objects.Lock(locked_object_ids, true);
 
             dv_temporary_hatch_lookup.Clear();
             unfiltered_ref_layout_layers.Clear();
@@ -854,14 +859,16 @@ namespace TELSAZO.Palette.Extensions
                         if (rvp.IsVisible(bbox))
                         {
 
-                            instance_object_space = instance_object_space == null ? iobj.Attributes.Space : instance_object_space;
+                            // The outermost instance's space, kept apart from the parameter so later
+                            // top-level objects stay top-level.
+                            var nested_space = instance_object_space == null ? iobj.Attributes.Space : instance_object_space;
                             // The outer transform is applied after the instance's own transform.
                             // For a block nested in a block, the result is outer × inner.
                             Transform transform = xform == null ? iobj.InstanceXform : Transform.Multiply((Transform)xform, iobj.InstanceXform);
 
                             // Recurses into the block definition. Its objects are filtered by the
                             // same source layer.
-                            RecursiveHatchDump(iobj.InstanceDefinition.GetObjects(), doc, target_attributes, rvp, source_layer, target_layer, instance_object_space, transform);
+                            RecursiveHatchDump(iobj.InstanceDefinition.GetObjects(), doc, target_attributes, rvp, source_layer, target_layer, nested_space, transform);
                         }
                         break;
                     default:
@@ -887,8 +894,9 @@ namespace TELSAZO.Palette.Extensions
             }
 
             int file1byte, file2byte;
-            FileStream fs1 = new FileStream(file1, FileMode.Open);
-            FileStream fs2 = new FileStream(file2, FileMode.Open);
+            // Both streams are released on every path, also when the second cannot be opened.
+            using FileStream fs1 = new FileStream(file1, FileMode.Open);
+            using FileStream fs2 = new FileStream(file2, FileMode.Open);
 
             // Check the file sizes. If they are not the same, the files are not the same.
             if (fs1.Length != fs2.Length)

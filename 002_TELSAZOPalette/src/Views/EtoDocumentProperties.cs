@@ -328,6 +328,9 @@ namespace TELSAZO.Palette.Views
 
       public bool OnActivate(bool active)
       {
+        // Leaving the page keeps its edits for OK.
+        if (!active) return true;
+
         var properties = ValviNoPlugIn.Instance.DocumentSettings;
         var doc = RhinoDoc.ActiveDoc;
 

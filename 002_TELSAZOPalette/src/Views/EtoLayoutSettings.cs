@@ -249,7 +249,7 @@ namespace TELSAZO.Palette.Views
                 Uri defaultDir = ValviNoPlugIn.Instance.Settings.GetDefaultTemplateDirectoryUri();
                 if (doc.Path != null)
                 {
-                    defaultDir = new Uri(doc.Path);
+                    defaultDir = new Uri(Path.GetDirectoryName(doc.Path));
                 }
 
                 var dlg = new SaveFileDialog()
@@ -293,10 +293,11 @@ namespace TELSAZO.Palette.Views
 
                 try
                 {
-                    // GetTempFileName creates an empty file. The copy goes to a sibling name with
-                    // the composition file's extension, so the overwrite flag is needed only if
-                    // that name already exists.
+                    // GetTempFileName creates an empty file, which is deleted. The copy goes to a
+                    // sibling name with the composition file's extension, so the overwrite flag is
+                    // needed only if that name already exists.
                     var arch = Path.GetTempFileName();
+                    File.Delete(arch);
                     arch = Path.ChangeExtension(arch, comp_info.Extension);
                     comp_info.CopyTo(arch, true);
                     comp_info.Delete();

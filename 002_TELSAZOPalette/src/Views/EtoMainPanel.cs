@@ -438,7 +438,7 @@ namespace TELSAZO.Palette.Views
 
 
             RefreshRhinoPageViewsGrid();
-            lbIWorkingFolderLink.Text = doc.GetInferredWorkingFolder();
+            lbIWorkingFolderLink.Text = doc.GetInferredWorkingFolder() ?? strings.DocumentMustBeSaved;
             
             // The list is cleared first so repeated refreshes do not pile up entries. The last
             // item is always the custom choice, after every template found within the network
@@ -533,7 +533,7 @@ namespace TELSAZO.Palette.Views
             switch (gv_layers_sort_column_id)
             {
                 case 0:
-                    Array.Sort(_layers, new Comparison<Layer>((x, y) => x.Name.CompareTo(y.Name)));
+                    Array.Sort(_layers, new Comparison<Layer>((x, y) => x.FullPath.CompareTo(y.FullPath)));
                     if (gv_layers_sort_reverse) Array.Reverse(_layers);
                     break;
                 case 1:
@@ -600,7 +600,7 @@ namespace TELSAZO.Palette.Views
         {
             gvRhinoPageViews.UnselectAll();
             UpdateControlText();
-            lbIWorkingFolderLink.Text = doc.GetInferredWorkingFolder();
+            lbIWorkingFolderLink.Text = doc.GetInferredWorkingFolder() ?? strings.DocumentMustBeSaved;
             RefreshData(true);
         }
 
@@ -745,14 +745,15 @@ namespace TELSAZO.Palette.Views
                             else
                             {
                                 // Child layers depend on their parent. When the inferred parent
-                                // state is visible, the flag is toggled and kept as the persistent
-                                // state as well. When the parent is hidden, only the persistent
-                                // state toggles, and the layer shows again once the parent does.
+                                // state is visible, the flag takes the negated clicked value and
+                                // keeps it as the persistent state as well. When the parent is
+                                // hidden, only the persistent state toggles, and the layer shows
+                                // again once the parent does.
                                 var parent_pvisible_value = _layer.PerViewportVisibleInferred(view_id, doc);
 
                                 if (parent_pvisible_value)
                                 {
-                                    var new_value = !_layer.PerViewportIsVisible(view_id);
+                                    var new_value = !original_visible_value;
                                     _layer.SetPerViewportVisible(view_id, new_value);
                                     _layer.SetPerViewportPersistentVisibility(view_id, new_value);
                                 }
@@ -993,8 +994,8 @@ namespace TELSAZO.Palette.Views
         }
         
         /// <summary>
-        /// Opens the layout settings dialog for licensed users. Any exception from the dialog is
-        /// swallowed, and the data is refreshed either way.
+        /// Opens the layout settings dialog for licensed users. An exception from the dialog is
+        /// reported with the chance to send it, and the data is refreshed either way.
         /// </summary>
         private void GvRhinoPageViews_CellDoubleClick(object sender, GridCellMouseEventArgs e)
         {
@@ -1013,9 +1014,9 @@ namespace TELSAZO.Palette.Views
 
                 dic.ShowModal(RhinoEtoApp.MainWindow);
             }
-            catch
+            catch (Exception ex)
             {
-                
+                Logging.Logger.ManageErrorWithUserFeedbackOpportunity(ex, doc);
             }
             RefreshData(true);
         }

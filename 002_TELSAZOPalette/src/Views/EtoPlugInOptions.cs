@@ -266,6 +266,9 @@ namespace TELSAZO.Palette.Views
             /// </param>
             public bool OnActivate( bool active )
             {
+                // Leaving the page keeps its edits for OK.
+                if (!active) return true;
+
                 var settings = ValviNoPlugIn.Instance.Settings;
                 var activeDoc = RhinoDoc.ActiveDoc;
 
