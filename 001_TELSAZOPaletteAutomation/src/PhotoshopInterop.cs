@@ -22,13 +22,13 @@ namespace TELSAZO.Palette.Automation
                 var type = Type.GetTypeFromProgID("Photoshop.Application", true);
                 var ps = Activator.CreateInstance(type);
 
-                message = TELSAZO.Palette.Automation.Language.strings.SucessfullyInstancedPhotoshop;
+                message = Language.strings.SuccessfullyInstancedPhotoshop;
                 return ps;
             }
             catch (Exception ex)
             {
                 Logger.Log.Error(ex, DebugInfo.EnvironmentInfo);
-                message = TELSAZO.Palette.Automation.Language.strings.ErrorAutomatingPhotoshop + " " + ex.Message;
+                message = Language.strings.ErrorAutomatingPhotoshop + " " + ex.Message;
                 return null;
             }
         }
@@ -83,7 +83,7 @@ namespace TELSAZO.Palette.Automation
                 case (QueueJob.JobType.PrepareTemplate):
                     return this.BuildTemplate(job.WorkingFilePath, job.TemplateSaveFilePath, true, out message);
                 default:
-                    message = TELSAZO.Palette.Automation.Language.strings.InvalidAction;
+                    message = Language.strings.InvalidAction;
                     break;
             }
 
@@ -178,7 +178,7 @@ namespace TELSAZO.Palette.Automation
 
             Marshal.ReleaseComObject(ps);
 
-            message = TELSAZO.Palette.Automation.Language.strings.Success + "!";
+            message = Language.strings.Success + "!";
 
             return true;
         }
@@ -218,7 +218,7 @@ namespace TELSAZO.Palette.Automation
             {
                 stopwatch.Start();
                 Console.WriteLine($"ExportPhotoshopDocumentImage:Start {DateTime.Now}");
-                var script_result = ScriptResult.Deserialize(ps.DoJavaScript(Properties.Resources.export_background, new object[] { working_file_path }, 1));
+                ScriptResult.Deserialize(ps.DoJavaScript(Properties.Resources.export_background, new object[] { working_file_path }, 1));
             }
             catch (Exception ex)
             {
@@ -295,7 +295,7 @@ namespace TELSAZO.Palette.Automation
             using RegistryKey local_machine = Registry.LocalMachine.OpenSubKey("Software");
             if (local_machine == null)
             {
-                return TELSAZO.Palette.Automation.Language.strings.RegistryKeyNotFound;
+                return Language.strings.RegistryKeyNotFound;
             }
 
             // The native branch holds the installs of the operating system's own bitness.

@@ -52,11 +52,11 @@ namespace TELSAZO.Palette.Automation
 
             var list = new List<dynamic>();
 
-            var pfeteched = new IntPtr();
+            var fetched = new IntPtr();
             var rgelt = new IMoniker[1];
             // Fetches one moniker at a time; Next returns 0 while an element was fetched, so the
             // loop ends on the first non-zero result.
-            while (enumMoniker.Next(1, rgelt, pfeteched) == 0)
+            while (enumMoniker.Next(1, rgelt, fetched) == 0)
             {
                 IBindCtx ctxMoniker;
                 // A fresh bind context per moniker; if creation fails the moniker is skipped
@@ -99,15 +99,13 @@ namespace TELSAZO.Palette.Automation
                 applicationKey = "Photoshop.Application";
             }
 
-            Type type = Type.GetTypeFromProgID(applicationKey);
-            pst = type;
+            pst = Type.GetTypeFromProgID(applicationKey);
 
             try
             {
-                // If the prog id is unknown, type is null and CreateInstance throws, which is
+                // If the prog id is unknown, pst is null and CreateInstance throws, which is
                 // caught and logged below with pst left null.
-                dynamic obj = Activator.CreateInstance(type);
-                app_obj = obj;
+                app_obj = Activator.CreateInstance(pst);
 
                 // Without a descriptor the connection still succeeds; descriptor_type then stays
                 // null.

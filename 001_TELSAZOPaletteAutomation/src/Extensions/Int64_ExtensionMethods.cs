@@ -14,7 +14,7 @@ namespace TELSAZO.Palette.Automation.Extensions
         /// </summary>
         public static string ToMemorySize(this Int64 value, SizeUnits unit)
         {
-            return string.Format("{0} {1}", (value / (double)Math.Pow(1024, (Int64)unit)).ToString("0.00"), unit);
+            return string.Format("{0} {1}", (value / Math.Pow(1024, (Int64)unit)).ToString("0.00"), unit);
         }
     }
 }

@@ -168,9 +168,9 @@ namespace TELSAZO.Palette.Automation.Language
         /// <summary>
         ///   Looks up a localized string similar to Succesfully instanced Photoshop.
         /// </summary>
-        internal static string SucessfullyInstancedPhotoshop {
+        internal static string SuccessfullyInstancedPhotoshop {
             get {
-                return ResourceManager.GetString("SucessfullyInstancedPhotoshop", resourceCulture);
+                return ResourceManager.GetString("SuccessfullyInstancedPhotoshop", resourceCulture);
             }
         }
 
