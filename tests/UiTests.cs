@@ -197,7 +197,7 @@ namespace TELSAZO.Palette.Tests
             });
             folders.SelectedIndex = folders.DataStore.Count() - 1;
             // The folder browser's first folder is the desktop.
-            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), dialog.ExportDirectiory);
+            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), dialog.ExportDirectory);
         });
 
         [Fact]

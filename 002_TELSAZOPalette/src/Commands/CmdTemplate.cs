@@ -157,9 +157,9 @@ namespace TELSAZO.Palette.Commands
                 return Result.Failure;
             }
 
-            var cv2 = (Rhino.Display.RhinoPageView)source_view.MainViewport.ParentView;
+            var page_view = (Rhino.Display.RhinoPageView)source_view.MainViewport.ParentView;
 
-            var composition_file_info = cv2.GetCompositionFileInfo();
+            var composition_file_info = page_view.GetCompositionFileInfo();
             // Without an existing composition file there is nothing to make a template from, so
             // the command fails without writing anything.
             if (composition_file_info == null || !composition_file_info.Exists)
@@ -171,7 +171,7 @@ namespace TELSAZO.Palette.Commands
             // enqueued, not that the template has been written.
             ValviNoPlugIn.Instance.EnqueueBackgroundPrepareTemplateTask
             (
-                cv2,
+                page_view,
                 target_path,
                 QueueMode.Local
             );

@@ -34,7 +34,7 @@ namespace TELSAZO.Palette.Commands
 		/// True selects the single-page path below, false the batch path. The option toggle pairs
 		/// true with the Batch label.
 		/// </summary>
-		private const bool UPDATE_MODE_DAFAULT = true;
+		private const bool UPDATE_MODE_DEFAULT = true;
 		private const ProcessingModeOverride PSD_UPDATE_OVERRIDE_DEFAULT = ProcessingModeOverride.NoOverride;
 		private const string UPDATE_MODE_KEY = "telsazo.palette.update_mode";
 		private const string UPDATE_OVERRIDE_KEY = "telsazo.palette.update_override";
@@ -89,7 +89,7 @@ namespace TELSAZO.Palette.Commands
 			var tempGraphicLayerIndexList = new int[0];
 			// These values are read from settings, but only the scripted option loop changes them,
 			// and nothing here writes them back.
-			var tempUpdateMode = Settings.GetBool(UPDATE_MODE_KEY, UPDATE_MODE_DAFAULT);
+			var tempUpdateMode = Settings.GetBool(UPDATE_MODE_KEY, UPDATE_MODE_DEFAULT);
 			var tempUpdateOverride = Settings.GetEnumValue<ProcessingModeOverride>(UPDATE_OVERRIDE_KEY, PSD_UPDATE_OVERRIDE_DEFAULT);
 
 			if (mode == RunMode.Scripted)
@@ -158,10 +158,10 @@ namespace TELSAZO.Palette.Commands
 				var fm = new EtoFolderSettings(doc);
 				if(fm.ShowModal(RhinoEtoApp.MainWindow) == DialogResult.Ok)
 				{
-					doc.SetWorkingFolder(fm.ExportDirectiory);
+					doc.SetWorkingFolder(fm.ExportDirectory);
 					// Saving a null folder still counts as a cancel, even though it was stored
 					// before the check.
-					if(fm.ExportDirectiory == null)
+					if(fm.ExportDirectory == null)
 					{
 						return Result.Cancel;
 					}

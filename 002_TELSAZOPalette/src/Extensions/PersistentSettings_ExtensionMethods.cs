@@ -226,7 +226,7 @@ namespace TELSAZO.Palette.Extensions
                 }
                 return;
             }
-            if (!settings.TryGetEnumValue(key, out ResolutionMode unc))
+            if (!settings.TryGetEnumValue(key, out ResolutionMode _))
             {
                 settings.SetEnumValue(key, value);
                 if (hide)
@@ -253,7 +253,7 @@ namespace TELSAZO.Palette.Extensions
                 }
                 return;
             }
-            if (!settings.TryGetString(key, out string unc))
+            if (!settings.TryGetString(key, out string _))
             {
                 settings.SetString(key, value);
                 settings.SetDefault(key, value);
@@ -279,7 +279,7 @@ namespace TELSAZO.Palette.Extensions
                 }
                 return;
             }
-            if (!settings.TryGetInteger(key, out int unc))
+            if (!settings.TryGetInteger(key, out int _))
             {
                 settings.SetInteger(key, value);
                 settings.SetDefault(key, value);
@@ -305,7 +305,7 @@ namespace TELSAZO.Palette.Extensions
                 }
                 return;
             }
-            if (!settings.TryGetDouble(key, out double unc))
+            if (!settings.TryGetDouble(key, out double _))
             {
                 settings.SetDouble(key, value);
                 settings.SetDefault(key, value);
@@ -331,7 +331,7 @@ namespace TELSAZO.Palette.Extensions
                 }
                 return;
             }
-            if (!settings.TryGetBool(key, out bool unc))
+            if (!settings.TryGetBool(key, out bool _))
             {
                 settings.SetBool(key, value);
                 settings.SetDefault(key, value);
@@ -357,7 +357,7 @@ namespace TELSAZO.Palette.Extensions
                 }
                 return;
             }
-            if (!settings.TryGetColor(key, out System.Drawing.Color unc))
+            if (!settings.TryGetColor(key, out System.Drawing.Color _))
             {
                 settings.SetColor(key, value);
                 settings.SetDefault(key, value);

@@ -169,14 +169,14 @@ namespace TELSAZO.Palette.Extensions
             {
                 return new string[0];
             }
-            DirectoryInfo favouredFilepath = new DirectoryInfo(Path.GetDirectoryName(selectedFile));
+            DirectoryInfo favouredFolder = new DirectoryInfo(Path.GetDirectoryName(selectedFile));
             System.Collections.Generic.List<string> global_templates = new System.Collections.Generic.List<string>();
             // The timeout stops the listing from hanging on a slow or unreachable network folder.
             // If the folder cannot be reached in time, only page-view templates and the default
             // template are listed.
-            if (favouredFilepath.ExistsWithTimeout(timeout))
+            if (favouredFolder.ExistsWithTimeout(timeout))
             {
-                global_templates = new System.Collections.Generic.List<string>(Directory.GetFiles(favouredFilepath.FullName, "*.psdt"));
+                global_templates = new System.Collections.Generic.List<string>(Directory.GetFiles(favouredFolder.FullName, "*.psdt"));
             }
             System.Collections.Generic.List<string> filenames = new System.Collections.Generic.List<string>();
             foreach (Rhino.Display.RhinoPageView pgView in doc.Views.GetPageViews())

@@ -157,7 +157,7 @@ namespace TELSAZO.Palette.Extensions
         /// back on only at the end. Counts of exported and failed files are reported in the status
         /// bar and in a notification.
         /// </summary>
-        public static void ExportGraphicLayerPdfFiles(this RhinoPageView rpv, string pfd_output_directory, string filter_pattern, int[] layer_indices_filter, Color plot_colour)
+        public static void ExportGraphicLayerPdfFiles(this RhinoPageView rpv, string pdf_output_directory, string filter_pattern, int[] layer_indices_filter, Color plot_colour)
         {
             RhinoDoc doc = rpv.Document;
             Layer fill_layer = null;
@@ -460,8 +460,8 @@ namespace TELSAZO.Palette.Extensions
                 {
                     // Edge curves are joined and filled with pattern index 0, rotation 0 and scale
                     // 1.
-                    Hatch[] hatchs = Hatch.Create(Curve.JoinCurves(brep.DuplicateEdgeCurves()), 0, 0, 1, doc.ModelAbsoluteTolerance);
-                    foreach (Hatch hatch in hatchs)
+                    Hatch[] hatches = Hatch.Create(Curve.JoinCurves(brep.DuplicateEdgeCurves()), 0, 0, 1, doc.ModelAbsoluteTolerance);
+                    foreach (Hatch hatch in hatches)
                     {
                         doc.Objects.AddHatch(hatch, hatch_oa);
                     }
@@ -1030,7 +1030,7 @@ namespace TELSAZO.Palette.Extensions
                     // 2) Set Viewport trace.
                     // 3) Reset the Active Detail.
 
-                    Guid non_zero_guid = rpv.ActiveDetailId;
+                    Guid active_detail_id = rpv.ActiveDetailId;
 
 
 
@@ -1042,9 +1042,9 @@ namespace TELSAZO.Palette.Extensions
 
                     rpv.ActiveViewport.SetTraceImage(path, rpv.ActiveViewport.ConstructionPlane(), rpv.PageWidth, rpv.PageHeight, false, false);
 
-                    if (non_zero_guid != Guid.Empty)
+                    if (active_detail_id != Guid.Empty)
                     {
-                        rpv.SetActiveDetail(non_zero_guid);
+                        rpv.SetActiveDetail(active_detail_id);
                     }
                     RhinoApp.RunScript("RefreshAllTextures", false);
                 }
@@ -1066,10 +1066,10 @@ namespace TELSAZO.Palette.Extensions
             {
                 snapshot.Add(layer.Id, new Dictionary<Guid, bool>());
                 snapshot[layer.Id].Add(rpv.MainViewport.Id, layer.PerViewportIsVisible(rpv.MainViewport.Id));
-                foreach (DetailViewObject dvo_ in rpv.GetDetailViews())
+                foreach (DetailViewObject dvo in rpv.GetDetailViews())
                 {
                     // Add throws if two entries for one layer share a viewport id.
-                    snapshot[layer.Id].Add(dvo_.Viewport.Id, layer.PerViewportIsVisible(dvo_.Viewport.Id));
+                    snapshot[layer.Id].Add(dvo.Viewport.Id, layer.PerViewportIsVisible(dvo.Viewport.Id));
                 }
             }
             return snapshot;

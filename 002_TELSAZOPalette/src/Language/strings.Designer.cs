@@ -635,9 +635,9 @@ namespace TELSAZO.Palette.Language
         /// <summary>
         ///   Looks up a localized string similar to Search layers.
         /// </summary>
-        internal static string LayerVisivilityFilterPlaceholderText {
+        internal static string LayerVisibilityFilterPlaceholderText {
             get {
-                return ResourceManager.GetString("LayerVisivilityFilterPlaceholderText", resourceCulture);
+                return ResourceManager.GetString("LayerVisibilityFilterPlaceholderText", resourceCulture);
             }
         }
 

@@ -288,7 +288,7 @@ namespace TELSAZO.Palette.Views
         var fSettings = new EtoFolderSettings(Rhino.RhinoDoc.ActiveDoc);
 
         if (fSettings.ShowModal(RhinoEtoApp.MainWindow) == DialogResult.Ok)
-          ValviNoPlugIn.Instance.DocumentSettings.SetWorkingFolder(fSettings.ExportDirectiory);
+          ValviNoPlugIn.Instance.DocumentSettings.SetWorkingFolder(fSettings.ExportDirectory);
       }
 
       private void LbWorkingFolderLink_Click(object sender, EventArgs e)

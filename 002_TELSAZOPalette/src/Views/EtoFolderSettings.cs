@@ -14,7 +14,7 @@ using Rhino.UI.Controls;
 namespace TELSAZO.Palette.Views
 {
   /// <summary>
-  /// Folder picker returning DialogResult. ExportDirectiory is the key of the selected entry, null
+  /// Folder picker returning DialogResult. ExportDirectory is the key of the selected entry, null
   /// for the blank entry or when nothing is selected.
   /// </summary>
   public class EtoFolderSettings : Dialog<DialogResult>
@@ -26,7 +26,7 @@ namespace TELSAZO.Palette.Views
     Label lblMessage;
     DropDown ddExportFolder;
 
-    public string ExportDirectiory => (string)((GenericDataItem)ddExportFolder.SelectedValue)?.Key;
+    public string ExportDirectory => (string)((GenericDataItem)ddExportFolder.SelectedValue)?.Key;
 
     /// <summary>
     /// Placeholder for a user-chosen folder; it is listed only once its Key is set.
@@ -59,7 +59,7 @@ namespace TELSAZO.Palette.Views
       ddExportFolder.SelectedValueChanged += DdExportFolder_SelectedValueChanged;
     }
 
-    private void DetatchEvents()
+    private void DetachEvents()
     {
       btnApply.Click -= BtnApply_Click;
       btnCancel.Click -= BtnCancel_Click;
@@ -70,7 +70,7 @@ namespace TELSAZO.Palette.Views
     {
       // Handlers are detached while this method changes DataStore and the selection itself, so
       // those changes do not re-enter it or reopen the folder dialog.
-      DetatchEvents();
+      DetachEvents();
 
       var dd = (DropDown)sender;
       var dataItem = (GenericDataItem)dd.SelectedValue;

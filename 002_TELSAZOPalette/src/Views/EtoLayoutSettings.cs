@@ -139,7 +139,7 @@ namespace TELSAZO.Palette.Views
         {
             if (disable_then_reapply_events)
             {
-                DetatchEvents();
+                DetachEvents();
             }
             bool exists = RhinoPageView.GetCompositionFileExists();
             //If the composition file exists, disable the controls as we are operating in "Review" mode.
@@ -223,7 +223,7 @@ namespace TELSAZO.Palette.Views
         /// Must remove exactly the handlers AttachEvents adds, so that a detach/attach pair never
         /// leaves duplicate subscriptions.
         /// </summary>
-        private void DetatchEvents()
+        private void DetachEvents()
         {
             btnApply.Click -= BtnApply_Click;
             btnReset.Click -= BtnReset_Click;
@@ -394,7 +394,7 @@ namespace TELSAZO.Palette.Views
 
                         // Setting SelectedKey below would re-raise this event for the new row, so
                         // handlers are detached around the change.
-                        DetatchEvents(); //as we don't want the event to loop.
+                        DetachEvents(); //as we don't want the event to loop.
 
                         if (!alreadyListed)
                         {

@@ -79,7 +79,7 @@ namespace TELSAZO.Palette.Views
         private readonly Button btnProcessBatch;
 
         private readonly Label lblWorkingFolder;
-        private readonly LinkButton lbIWorkingFolderLink;
+        private readonly LinkButton lbWorkingFolderLink;
         private readonly DropDown ddDefaultTemplate;
 
         private readonly Label lblProcessing;
@@ -87,7 +87,7 @@ namespace TELSAZO.Palette.Views
         private readonly SearchBoxWithIcon sbxLayerVisibilityFilter = new SearchBoxWithIcon("Search...")
         {
             Width = 150,
-            PlaceholderText = strings.LayerVisivilityFilterPlaceholderText,
+            PlaceholderText = strings.LayerVisibilityFilterPlaceholderText,
             ToolTip = strings.ViewportLayerVisibilityFilterTip,
             ClearIcon = AssemblyIcons.CrossLight,
             SearchIcon = AssemblyIcons.MagnifyingGlassLight
@@ -157,7 +157,7 @@ namespace TELSAZO.Palette.Views
                 Text = strings.WorkingFolder 
             };
 
-            lbIWorkingFolderLink = new LinkButton()
+            lbWorkingFolderLink = new LinkButton()
             {
                 ToolTip = strings.LinkAssociatedFolder
             };
@@ -353,7 +353,7 @@ namespace TELSAZO.Palette.Views
                 Items =
                         {
                             lblWorkingFolder,
-                            lbIWorkingFolderLink
+                            lbWorkingFolderLink
                         },
             };
 
@@ -438,16 +438,16 @@ namespace TELSAZO.Palette.Views
 
 
             RefreshRhinoPageViewsGrid();
-            lbIWorkingFolderLink.Text = doc.GetInferredWorkingFolder() ?? strings.DocumentMustBeSaved;
+            lbWorkingFolderLink.Text = doc.GetInferredWorkingFolder() ?? strings.DocumentMustBeSaved;
             
             // The list is cleared first so repeated refreshes do not pile up entries. The last
             // item is always the custom choice, after every template found within the network
             // timeout.
             gdiTemplateFileList.Clear();
             var timeout = ValviNoPlugIn.Instance.Settings.GetNetworkTimeout();
-            foreach (var _active_template in doc.GetActiveTemplateFileList(timeout))
+            foreach (var active_template in doc.GetActiveTemplateFileList(timeout))
             {
-                gdiTemplateFileList.Add(new GenericDataItem(GenericDataItem.RowAction.List, _active_template, _active_template, include:true));
+                gdiTemplateFileList.Add(new GenericDataItem(GenericDataItem.RowAction.List, active_template, active_template, include:true));
             }
             gdiTemplateFileList.Add(new GenericDataItem(GenericDataItem.RowAction.Add, "<CHOOSE>", $"{strings.Custom}...", include: true));
 
@@ -508,15 +508,15 @@ namespace TELSAZO.Palette.Views
 
                 tbx_filter = tbx_filter.ToWildCardPattern();
             
-                List<Layer> _temp = new List<Layer>();
+                List<Layer> matching_layers = new List<Layer>();
                 foreach(var _layer in _layers)
                 {
                     if(Regex.IsMatch(_layer.FullPath, tbx_filter, RegexOptions.IgnoreCase))
                     {
-                        _temp.Add(_layer);
+                        matching_layers.Add(_layer);
                     }
                 }
-                _layers = _temp.ToArray();
+                _layers = matching_layers.ToArray();
             }
             
             
@@ -600,7 +600,7 @@ namespace TELSAZO.Palette.Views
         {
             gvRhinoPageViews.UnselectAll();
             UpdateControlText();
-            lbIWorkingFolderLink.Text = doc.GetInferredWorkingFolder() ?? strings.DocumentMustBeSaved;
+            lbWorkingFolderLink.Text = doc.GetInferredWorkingFolder() ?? strings.DocumentMustBeSaved;
             RefreshData(true);
         }
 
@@ -653,7 +653,7 @@ namespace TELSAZO.Palette.Views
             
             btnProcessBatch.Click -= BtnProcessAll_Click;
             btnProcessSelected.Click -= BtnProcessSelected_Click;
-            lbIWorkingFolderLink.Click -= lbIWorkingFolderLink_Click;
+            lbWorkingFolderLink.Click -= lbWorkingFolderLink_Click;
             gvRhinoPageViews.CellDoubleClick -= GvRhinoPageViews_CellDoubleClick;
             gvRhinoPageViews.SelectionChanged -= GvRhinoPageViews_SelectionChanged;
             gvRhinoPageViews.ColumnHeaderClick -= GvRhinoPageViews_ColumnHeaderClick;
@@ -675,7 +675,7 @@ namespace TELSAZO.Palette.Views
             
             btnProcessBatch.Click += BtnProcessAll_Click;
             btnProcessSelected.Click += BtnProcessSelected_Click;
-            lbIWorkingFolderLink.Click += lbIWorkingFolderLink_Click;
+            lbWorkingFolderLink.Click += lbWorkingFolderLink_Click;
             gvRhinoPageViews.CellDoubleClick += GvRhinoPageViews_CellDoubleClick;
             gvRhinoPageViews.SelectionChanged += GvRhinoPageViews_SelectionChanged;
             gvRhinoPageViews.ColumnHeaderClick += GvRhinoPageViews_ColumnHeaderClick;
@@ -718,7 +718,7 @@ namespace TELSAZO.Palette.Views
 
             // The clicked layer's starting value is read before any change. Every selected layer
             // then gets the negation of that one value, so mixed selections all end up the same.
-            var original_eport_value = layer.PerViewportExport(view_id);
+            var original_export_value = layer.PerViewportExport(view_id);
             var original_visible_value = layer.PerViewportIsVisible(view_id);
 
             var item_is_selected = false;
@@ -794,11 +794,11 @@ namespace TELSAZO.Palette.Views
                     {
                         foreach (Layer _layer in gvLayers.SelectedItems)
                         {
-                            _layer.SetPerViewportExport(view_id, !original_eport_value);
+                            _layer.SetPerViewportExport(view_id, !original_export_value);
                         }
                     } else
                     {
-                        layer.SetPerViewportExport(view_id, !original_eport_value);
+                        layer.SetPerViewportExport(view_id, !original_export_value);
                     }
                     update_grid = true;
                     break;
@@ -952,7 +952,7 @@ namespace TELSAZO.Palette.Views
         /// Opens the working folder only when licensed and the link holds a rooted path. A missing
         /// folder is created first, and only for a saved document. Failures are logged, not shown.
         /// </summary>
-        private void lbIWorkingFolderLink_Click(object sender, EventArgs e)
+        private void lbWorkingFolderLink_Click(object sender, EventArgs e)
         {
             
             if (!LicenseSpringLicensing.IsValid) return;
@@ -1010,9 +1010,9 @@ namespace TELSAZO.Palette.Views
             var page_view = (RhinoPageView)e.Item;
             try
             { 
-                var dic = new EtoLayoutSettings(page_view);
+                var layout_settings = new EtoLayoutSettings(page_view);
 
-                dic.ShowModal(RhinoEtoApp.MainWindow);
+                layout_settings.ShowModal(RhinoEtoApp.MainWindow);
             }
             catch (Exception ex)
             {

@@ -10,7 +10,7 @@ using IRollbar = Rollbar.IRollbar;
 using ILogger = Rollbar.ILogger;
 using RollbarLocator = Rollbar.RollbarLocator;
 using RollbarLoggerConfig = Rollbar.RollbarLoggerConfig;
-using _environment_data = TELSAZO.Palette.Properties.Settings;
+using PlugInSettings = TELSAZO.Palette.Properties.Settings;
 using SettingKeys = TELSAZO.Palette.Data.SettingKeys;
 using TELSAZO.Palette.Views;
 
@@ -62,7 +62,7 @@ namespace TELSAZO.Logging
                 {
                     // Dashes are stripped from the stored token before it is handed to the Rollbar
                     // configuration.
-                    string _token = _environment_data.Default.RollbarToken.ToString().Replace("-", string.Empty);
+                    string token = PlugInSettings.Default.RollbarToken.ToString().Replace("-", string.Empty);
 
                     // Configures the shared Rollbar instance, so every caller logs through one
                     // configuration.
@@ -70,7 +70,7 @@ namespace TELSAZO.Logging
                         RollbarLocator
                             .RollbarInstance
                             .Configure(new RollbarLoggerConfig
-                                (_token, null));
+                                (token, null));
                 }
 
                 return log;

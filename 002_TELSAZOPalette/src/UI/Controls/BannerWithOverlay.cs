@@ -62,8 +62,8 @@ public class BannerWithOverlay : Panel
         {
             // Right-aligns each link with a 10 pixel margin, e.g. width 600 and link width 40 puts
             // it at x=550.
-            var kudosRight = Width - _helpLink.Width - 10;
-            _layout.Move( _helpLink, new Point( kudosRight, 10 ) );
+            var helpRight = Width - _helpLink.Width - 10;
+            _layout.Move( _helpLink, new Point( helpRight, 10 ) );
             var licenceRight = Width - _licenseLink.Width - 10;
             // The licence link ends up at y=55, not the y=20 it was first added at.
             _layout.Move( _licenseLink, new Point( licenceRight, 55 ) );
