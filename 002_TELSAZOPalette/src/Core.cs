@@ -61,10 +61,8 @@ namespace TELSAZO.Palette
         /// Version written into the document chunk; ReadDocument ignores data whose major and minor
         /// differ from these.
         /// </summary>
-        const
-            int USER_DATA_VERSION_MAJOR = 1;
-        const
-            int USER_DATA_VERSION_MINOR = 0;
+        const int USER_DATA_VERSION_MAJOR = 1;
+        const int USER_DATA_VERSION_MINOR = 0;
 
 
         internal ArchivableDictionary DocumentSettings { get; private set; }
@@ -262,14 +260,14 @@ namespace TELSAZO.Palette
         {
             var page = new EtoDocumentProperties();
 
-            pages.Add(page as OptionsDialogPage);
+            pages.Add(page);
         }
 
         protected override void OptionsDialogPages(List<OptionsDialogPage> pages)
         {
             var page = new EtoPlugInOptions();
 
-            pages.Add(page as OptionsDialogPage);
+            pages.Add(page);
         }
 
         void RhinoDoc_EndSaveDocument(object sender, DocumentSaveEventArgs e)

@@ -51,7 +51,7 @@ namespace TELSAZO.Palette.Commands
             var form = new EtoAbout(doc);
             // The dialog's return value is not used, and the command reports Success however the
             // box is closed.
-            var rc = form.ShowDialog(RhinoEtoApp.MainWindow);
+            form.ShowDialog(RhinoEtoApp.MainWindow);
 
             return Result.Success;
         }

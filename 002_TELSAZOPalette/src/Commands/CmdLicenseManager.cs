@@ -63,13 +63,13 @@ namespace TELSAZO.Palette.Commands
                 }
 
                 var form = new EtoLicenseManager(doc);
-                var rc = form.ShowModal(RhinoEtoApp.MainWindow);
+                form.ShowModal(RhinoEtoApp.MainWindow);
             }
             // bypass user query
             else
             {
                 var form = new EtoLicenseManager(doc);
-                var rc = form.ShowModal(RhinoEtoApp.MainWindow);
+                form.ShowModal(RhinoEtoApp.MainWindow);
             }
 
             return Result.Success;

@@ -94,10 +94,6 @@ namespace TELSAZO.Palette.Commands
 
                         return Result.Cancel;
                     }
-
-                    var cv = (Rhino.Display.RhinoPageView)doc.Views.ActiveView.ActiveViewport.ParentView;
-
-                    // nb: PageName refers to the layout (i.e. the current tab at the bottom of Rhino)
                 }
                 else
                 {
@@ -138,8 +134,7 @@ namespace TELSAZO.Palette.Commands
                     return Result.Failure;
                 }
 
-                var current_view = view as Rhino.Display.RhinoPageView;
-                source_view = current_view;
+                source_view = view;
             }
 
             // Only the directory must exist, because the file itself is created by the queued

@@ -83,9 +83,6 @@ namespace TELSAZO.Palette.Commands
 
 		private Result CommandLogic(RhinoDoc doc, RunMode mode)
 		{
-			PersistentSettings paletteSettings = ValviNoPlugIn.Instance.Settings;
-			Rhino.Collections.ArchivableDictionary docSettings = ValviNoPlugIn.Instance.DocumentSettings;
-
 			var tempGraphicLayerIndexList = new int[0];
 			// These values are read from settings, but only the scripted option loop changes them,
 			// and nothing here writes them back.
@@ -110,7 +107,7 @@ namespace TELSAZO.Palette.Commands
 					int iMode = go.AddOptionToggle(strings.Mode, ref updateModeOption);
 					int iOverride = go.AddOptionEnumList(strings.Override, tempUpdateOverride);
 					// An empty list shows as an empty string.
-					int iGroupList = go.AddOption(strings.LayerIndexList, string.Join(",", Array.ConvertAll(tempGraphicLayerIndexList, new Converter<int, string>((x => { return x.ToString(); })))));
+					int iGroupList = go.AddOption(strings.LayerIndexList, string.Join(",", tempGraphicLayerIndexList));
 
 					var res = go.Get();
 					if (res == GetResult.Cancel)
@@ -347,7 +344,7 @@ namespace TELSAZO.Palette.Commands
 							{
 								ValviNoPlugIn.Instance.ProcessingFileExports = false;
 							}
-							RhinoApp.WriteLine($"{string.Format(strings.X_ExportedPdfs, pageView.PageName)}");
+							RhinoApp.WriteLine(string.Format(strings.X_ExportedPdfs, pageView.PageName));
 							break;
 						default:
 							break;

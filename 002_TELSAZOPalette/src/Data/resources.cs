@@ -214,7 +214,6 @@ namespace TELSAZO.Palette.Data
         {
             var path = $"{EMBEDDED_RESOURCE_BASE_PATH}.{resource_name}";
             var asm = System.Reflection.Assembly.GetExecutingAssembly();
-            var names = asm.GetManifestResourceNames();
             using (System.IO.Stream stream = asm.GetManifestResourceStream(path))
             {
                 return new System.Drawing.Icon(stream);

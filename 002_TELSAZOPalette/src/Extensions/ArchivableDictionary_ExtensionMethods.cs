@@ -82,17 +82,15 @@ namespace TELSAZO.Palette.Extensions
             }
 
             // The stored value is checked, and repaired, in dict itself.
-            var settings = dict;
-
             try
             {
-                settings.GetEnumValue<ResolutionMode>(SettingKeys.SETTINGS_RESOLUTION_MODE_KEY);
+                dict.GetEnumValue<ResolutionMode>(SettingKeys.SETTINGS_RESOLUTION_MODE_KEY);
             }
             catch
             {
                 // A stored value that cannot be read as a ResolutionMode is overwritten with Auto
                 // here instead of letting the exception reach the caller.
-                settings.SetEnumValue<ResolutionMode>(SettingKeys.SETTINGS_RESOLUTION_MODE_KEY, ResolutionMode.Auto);
+                dict.SetEnumValue<ResolutionMode>(SettingKeys.SETTINGS_RESOLUTION_MODE_KEY, ResolutionMode.Auto);
             }
 
             return dict.GetEnumValue<ResolutionMode>(SettingKeys.SETTINGS_RESOLUTION_MODE_KEY);

@@ -15,7 +15,7 @@ namespace TELSAZO.Palette.Extensions
         {
             // The unit's position in the enum is its power of 1024, so 1,572,864 bytes in MB is
             // 1.50 MB.
-            return string.Format("{0} {1}", (value / (double)Math.Pow(1024, (Int64)unit)).ToString("0.00"), unit);
+            return string.Format("{0} {1}", (value / Math.Pow(1024, (Int64)unit)).ToString("0.00"), unit);
         }
     }
 }

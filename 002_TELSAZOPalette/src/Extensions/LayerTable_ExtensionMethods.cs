@@ -60,7 +60,7 @@ namespace TELSAZO.Palette.Extensions {
 
       var ary = layers.ToArray();
       SortByName(ref ary);
-      return ary.ToArray();
+      return ary;
     }
 
     /// <summary>

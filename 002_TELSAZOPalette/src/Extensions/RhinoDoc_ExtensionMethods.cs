@@ -1,4 +1,3 @@
-using TELSAZO.Palette.Extensions;
 using System.IO;
 
 namespace TELSAZO.Palette.Extensions
@@ -161,7 +160,6 @@ namespace TELSAZO.Palette.Extensions
         public static string[] GetActiveTemplateFileList(this Rhino.RhinoDoc doc, int timeout)
         {
             Rhino.Collections.ArchivableDictionary dict = ValviNoPlugIn.Instance.DocumentSettings;
-            Rhino.PersistentSettings settings = ValviNoPlugIn.Instance.Settings;
             string selectedFile = dict.GetDefaultTemplateFile();
             // With no default template file set, nothing is listed, not even templates used by
             // page views.

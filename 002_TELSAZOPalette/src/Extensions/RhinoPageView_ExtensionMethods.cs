@@ -378,7 +378,6 @@ namespace TELSAZO.Palette.Extensions
                         {
                             if (layer == export_layer)
                             {
-                                bool _null = export_layer.PerViewportExport(dv.Viewport.Id);
                                 export_layer.SetPerViewportVisible(
                                     dv.Viewport.Id,
                                     export_layer.PerViewportExport(dv.Viewport.Id)
@@ -494,7 +493,6 @@ namespace TELSAZO.Palette.Extensions
                 // Reference layers are skipped.
                 if (!layer.IsDeleted && !layer.IsReference)
                 {
-                    Layer l1 = layer; // Local variable needed to go to next part.
                     oa.LayerIndex = fill_layer.Index;
 
                     // On the main page, the hatches are tied to the page viewport. In other cases
@@ -513,10 +511,10 @@ namespace TELSAZO.Palette.Extensions
                     }
                     
                     RhinoObject[] hatch_objects = doc.Objects.FindByFilter(new ObjectEnumeratorSettings { LayerIndexFilter = layer.Index, ObjectTypeFilter = ObjectType.Hatch, HiddenObjects = true });
-                    RecursiveHatchDump(hatch_objects, doc, oa, mvp, l1, fill_layer, null, null);
+                    RecursiveHatchDump(hatch_objects, doc, oa, mvp, layer, fill_layer, null, null);
                     
                     RhinoObject[] inst_object_list = doc.Objects.FindByFilter(new ObjectEnumeratorSettings { ViewportFilter = rpv.MainViewport, ObjectTypeFilter = ObjectType.InstanceReference, HiddenObjects = true });
-                    RecursiveHatchDump(inst_object_list, doc, oa, mvp, l1, fill_layer, null, null);
+                    RecursiveHatchDump(inst_object_list, doc, oa, mvp, layer, fill_layer, null, null);
 
                     // Set active view to Top before drawing.
                     bool active_set = false;
@@ -557,10 +555,10 @@ namespace TELSAZO.Palette.Extensions
                         }
 
                         RhinoObject[] vp_hatch_objs     = doc.Objects.FindByFilter(new ObjectEnumeratorSettings {LayerIndexFilter = layer.Index, ObjectTypeFilter = ObjectType.Hatch, HiddenObjects = true });
-                        RecursiveHatchDump(vp_hatch_objs, doc, oa, viewport, l1, fill_layer, null, null);
+                        RecursiveHatchDump(vp_hatch_objs, doc, oa, viewport, layer, fill_layer, null, null);
 
                         RhinoObject[] inst_objs = doc.Objects.FindByFilter(new ObjectEnumeratorSettings { ViewportFilter = dv.Viewport, ObjectTypeFilter = ObjectType.InstanceReference });
-                        RecursiveHatchDump(inst_objs, doc, oa, viewport, l1, fill_layer, null, null);
+                        RecursiveHatchDump(inst_objs, doc, oa, viewport, layer, fill_layer, null, null);
                     }
 
                     // Write PDF.
@@ -938,7 +936,7 @@ namespace TELSAZO.Palette.Extensions
         {
             FilePdf pdf = FilePdf.Create();
             // The PDF is captured at the page's DPI setting.
-            ViewCaptureSettings vcs = new ViewCaptureSettings(rpv, (double)rpv.GetDPI());
+            ViewCaptureSettings vcs = new ViewCaptureSettings(rpv, rpv.GetDPI());
             string filename = Path.GetFileName(filepath);
 
             try
@@ -1211,7 +1209,7 @@ namespace TELSAZO.Palette.Extensions
             // This gives page units per inch, which is 25.4 for millimetres. Dividing the DPI by
             // it gives pixels per page unit. At 300 DPI that is about 11.81 px/mm, and a 297 mm
             // width gives 3508 pixels.
-            double scF = (double)RhinoMath.UnitScale(UnitSystem.Inches, rpv.Document.PageUnitSystem);
+            double scF = RhinoMath.UnitScale(UnitSystem.Inches, rpv.Document.PageUnitSystem);
             double dpmm = dpi / scF;
 
             // Decimal.Round defaults to rounding half to even.
@@ -1221,7 +1219,7 @@ namespace TELSAZO.Palette.Extensions
         public static int GetPixelHeight(this RhinoPageView rpv)
         {
             int dpi = rpv.GetDPI();
-            double scF = (double)RhinoMath.UnitScale(UnitSystem.Inches, rpv.Document.PageUnitSystem);
+            double scF = RhinoMath.UnitScale(UnitSystem.Inches, rpv.Document.PageUnitSystem);
             double dpmm = dpi / scF;
 
             return (int)Decimal.Round((decimal)rpv.PageHeight * (decimal)dpmm, 0);

@@ -20,7 +20,6 @@ namespace TELSAZO.Palette.Extensions
         public static Rhino.DocObjects.Layer GetAssociatedTemporaryLayer(this Rhino.Display.RhinoViewport rv, Rhino.RhinoDoc doc, Color plot_colour)
         {
             string vp_layer_name = rv.GetAssociatedTemporaryLayerName();
-            var cv = rv.ParentView;
             var vp_layer = doc.Layers.GetPersistentLayer(vp_layer_name, false);
             vp_layer.PlotColor = plot_colour;
 

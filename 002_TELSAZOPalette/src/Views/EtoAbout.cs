@@ -11,7 +11,6 @@ using Rhino;
 using Rhino.PlugIns;
 using Rhino.Runtime;
 using Rhino.UI.Controls;
-using EULA = TELSAZO.Palette.Data.AssemblyResource;
 
 namespace TELSAZO.Palette.Views
 {
@@ -52,8 +51,7 @@ namespace TELSAZO.Palette.Views
             // handler is in use.
             if (Handler is Eto.Forms.ThemedControls.ThemedAboutDialogHandler handler)
             {
-                var icon = AssemblyResource.appicon_eto;
-                handler.Control.Icon = icon;
+                handler.Control.Icon = AssemblyResource.appicon_eto;
             }
         }
 
@@ -63,12 +61,12 @@ namespace TELSAZO.Palette.Views
         string ReportEnvironment()
         {
             // The machine's free physical memory.
-            Int64 _available_memory = (Int64)new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory;
+            Int64 available_memory = (Int64)new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory;
 
             string result;
 
             result = $"{HostUtils.OperatingSystemProductName} {HostUtils.OperatingSystemVersion} (build:{HostUtils.OperatingSystemBuildNumber}) {HostUtils.OperatingSystemInstallationType}" +
-                    $"\n{strings.AvailableMemory}: {((Int64)_available_memory).ToMemorySize(Int64_ExtensionMethods.SizeUnits.GB)}";
+                    $"\n{strings.AvailableMemory}: {available_memory.ToMemorySize(Int64_ExtensionMethods.SizeUnits.GB)}";
 
             if (HostUtils.RunningInMono)
             {

@@ -166,7 +166,7 @@ namespace TELSAZO.Palette.Views
             // matches a listed template exactly.
             ddTemplateFile.SelectedKey = RhinoPageView.GetTemplatePath();
 
-            nsDPI.Value = (double)RhinoPageView.GetDPI();
+            nsDPI.Value = RhinoPageView.GetDPI();
             eddProcessingMode.SelectedValue = RhinoPageView.GetProcessingMode();
             eddResolutionMode.SelectedValue = RhinoPageView.GetResolutionMode();
         

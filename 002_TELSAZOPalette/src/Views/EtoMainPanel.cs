@@ -424,10 +424,6 @@ namespace TELSAZO.Palette.Views
         {
             if (IsDisposed) return;
             
-            // Reads the document settings only for the side effect of the property getter; the
-            // value is discarded.
-            var _ = ValviNoPlugIn.Instance.DocumentSettings;
-
             // When true, every handler is detached for the rebuild and attached again at the end.
             // Attach and detach must stay paired, otherwise the static Rhino events would call the
             // handlers more than once.
@@ -860,9 +856,9 @@ namespace TELSAZO.Palette.Views
                 doc.Views.RedrawEnabled = false;
                 var rpv = (RhinoPageView)gvRhinoPageViews.SelectedItem;
                 rpv.SetPageAsActive();
-                doc.Views.ActiveView = (RhinoView)rpv;
+                doc.Views.ActiveView = rpv;
                 var b_box = new Rectangle3d(Plane.WorldXY, rpv.PageWidth, rpv.PageHeight).BoundingBox;
-                ((RhinoView)rpv).MainViewport.ZoomBoundingBox(b_box);
+                rpv.MainViewport.ZoomBoundingBox(b_box);
                 doc.Views.RedrawEnabled = true;
             }
             UpdateControlText();

@@ -148,8 +148,6 @@ namespace TELSAZO.Palette.Views
             public EtoOptionsPageControl()
               : base(PaddingType.UI)
             {
-                var activeDoc = RhinoDoc.ActiveDoc;
-
                 lbCustomDPI = new Label { Text = TELSAZO.Palette.Language.strings.DefaultResolution, Width = STD_LBL_WIDTH };
                 
 
@@ -270,7 +268,6 @@ namespace TELSAZO.Palette.Views
                 if (!active) return true;
 
                 var settings = ValviNoPlugIn.Instance.Settings;
-                var activeDoc = RhinoDoc.ActiveDoc;
 
                 // Controls are refreshed from stored settings on each activation, so unapplied
                 // edits from an earlier visit are discarded.
