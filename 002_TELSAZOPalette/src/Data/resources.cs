@@ -279,9 +279,9 @@ namespace TELSAZO.Palette.Data
         static internal ResolutionMode SETTINGS_RESOLUTION_MODE_DEFAULT => ResolutionMode.Auto;
         static internal WorkingFolderMode SETTINGS_WORKING_FOLDER_MODE_DEFAULT => WorkingFolderMode.Auto;
 
-        static internal string HATCH_LAYER_TWIN_SUFFIX => $"ILLUSTRATIVE";
-        static internal string HATCH_LAYER_SUFFIX => $"HATCH";
-        static internal string SEPARATOR => $"_";
+        static internal string HATCH_LAYER_TWIN_SUFFIX => "ILLUSTRATIVE";
+        static internal string HATCH_LAYER_SUFFIX => "HATCH";
+        static internal string SEPARATOR => "_";
     }
 
     /// <summary>
