@@ -238,7 +238,7 @@ namespace TELSAZO.Palette.Extensions
 
             // Get all layers to render with VPO Solid Hatch. An empty index list means all layers,
             // otherwise only the listed layers are exported.
-            bool listed(Layer l) => layer_indices_filter == null || layer_indices_filter.Length == 0 || layer_indices_filter.Contains(l.Index);
+            bool listed(Layer l) => layer_indices_filter.Length == 0 || layer_indices_filter.Contains(l.Index);
             Layer[] export_hatch_layers = doc.Layers.GetLayersForExportByLayoutIdByExportMode(LayerExportMode.Hatch, layout_id, false).Where(listed).ToArray();
             Layer[] export_verbatim_layers = doc.Layers.GetLayersForExportByLayoutIdByExportMode(LayerExportMode.Verbatim, layout_id, true).Where(listed).ToArray();
 
